@@ -141,15 +141,6 @@ namespace Brinevan
             return Locale.T("Не удалось подтвердить отправку. Проверьте историю перед повторной отправкой.");
         }
 
-        private sealed class TelegramFeedData
-        {
-            public List<TelegramFeedMessage> messages { get; set; }
-        }
-
-        private sealed class TelegramFeedMessage
-        {
-            public int? id { get; set; }
-        }
 
         /// <summary>
         /// MemoryStream capped at 8 * 1024 * 1024 = 8,388,608 bytes. Going past the cap throws the

@@ -174,22 +174,6 @@ namespace Brinevan {
             Find<Image>("ClientSelectorIcon").Source = ClientIcon(profile);
             Find<Button>("ClientSelector").ToolTip = Locale.T("Выберите клиент");
         }
-        internal async Task SwitchClientAsync(ClientProfile profile) {
-            if (closed) return;
-            try {
-                // The profile must be selected first, because the later steps read
-                // ClientProfiles.Active. Any failure in the chain is shown as a notice.
-                ClientProfiles.Select(profile);
-                clientFolder = ClientProfiles.ClientFolder(Program.CurrentDirectory);
-                ClientProfiles.RecordRecent(storage.UserData, profile);
-                await storage.Save(settings, accounts);
-                await ConfigureUpdatePackageAsync();
-                RefreshClientSelector();
-                RefreshAccountsSilent();
-                QueueProfileChecks();
-            } catch (Exception error) { Notice(UpdateErrorMessage(error)); }
-        }
-
         void QueueProfileChecks() {
             // Deferred to the dispatcher. Exceptions are swallowed because this async lambda runs
             // as async void, where an escaping exception would reach the dispatcher.
@@ -206,15 +190,12 @@ namespace Brinevan {
         DispatcherTimer serverContentTimer;
         CancellationTokenSource serverContentCancellation;
         bool checkingServerContent;
-        enum ServerContentState { Checking, Current, Unavailable }
         ServerContentState serverContentState;
         List<Action> localizedControls;
         const string WebsiteUrl = "https://game.example";
         const string CabinetUrl = "https://game.example/ru/sign-in";
         const string ProjectNewsUrl = "https://forum.game.example/index.php?/forum/49-%D0%BD%D0%BE%D0%B2%D0%BE%D1%81%D1%82%D0%B8-%D0%B8-%D0%BE%D0%B1%D0%BD%D0%BE%D0%B2%D0%BB%D0%B5%D0%BD%D0%B8%D1%8F/";
         const string ServerDescriptionUrl = "https://forum.game.example/index.php?/forum/3-%D0%BE%D0%BF%D0%B8%D1%81%D0%B0%D0%BD%D0%B8%D0%B5-%D1%85%D1%80%D0%BE%D0%BD%D0%B8%D0%BA-%D0%BF%D0%BE%D0%BB%D0%B5%D0%B7%D0%BD%D0%B0%D1%8F-%D0%B8%D0%BD%D1%84%D0%BE%D1%80%D0%BC%D0%B0%D1%86%D0%B8%D1%8F/";
-        internal const string TelegramUrl = "https://t.me/example_game";
-        internal const string CommunityUrl = "https://t.me/example_game_community";
 
         void ConfigureLauncherContent(bool enabled) {
             ApplyServerContentLanguage();
