@@ -9,6 +9,15 @@ namespace Brinevan
         internal readonly string Id, Repository, Executable;
         internal bool IsUe5 { get { return false; } }
         internal string DisplayName { get { return "Lineage 2"; } }
+        // Process names (no ".exe") as Process.GetProcessesByName takes them: the login client
+        // and the game it starts.
+        internal const string GarenaExecutableName = "Garena";
+        internal const string LineageExecutableName = "l2";
+        internal string ExecutableName { get { return Path.GetFileNameWithoutExtension(Executable); } }
+        // The gateway knows each client by its profile id.
+        internal string GatewayClientKey { get { return Id; } }
+        internal bool IsDrameVex { get { return Repository.EndsWith("/dramevex", StringComparison.OrdinalIgnoreCase); } }
+        internal string StoragePath(string dataFolder) { return ProfileStorage(dataFolder); }
         internal ClientProfile(string id, string repository, string executable)
         {
             Id = id; Repository = repository; Executable = executable;

@@ -239,12 +239,14 @@ namespace Brinevan {
             try {
                 var http = Http(); var cache = new ManifestCache(storage).Load();
                 if (IsGitHubSource) {
-                    var updater = new TalroNo();
+                    var updater = new TalroNo.UpdateService();
                     var client = ClientProfiles.Active;
                     var result = await updater.RunAsync(new L2ChillUpdateOptions { UpdateUrl = settings.ManifestSource, UpdateToken = settings.ManifestToken,
                         ClientProfile = client, InstallRoot = storage.Folder, CheckOnly = false,
                         CacheRoot = System.IO.Path.Combine(client.StoragePath(storage.Folder), ".updatecache"), WorkerMode = false,
                         Integrity = new UpdatePlanSigner(), ExpectedPublicKey = UpdatePlanSigner.ProductionPublicKey }, UpdaterLog, SetStatus, http, cancelCurrent.Token);
+                    // The client is now current, so a launch waiting on this update may go on.
+                    plan = new UpdatePlan();
                     // An outdated result installs a launcher update. It runs with
                     // CancellationToken.None, so cancelling the current operation does not stop
                     // it.
@@ -281,7 +283,7 @@ namespace Brinevan {
                     play = accounts.FirstOrDefault(a => a.Id == settings.SelectedAccount);
                     if (play == null) { ShowPlayBlocked(Locale.T("Выберите сохранённый аккаунт")); return; }
                     selectedLogin = play.Login;
-                    currentLogin = new Storage().LoadSettings().SelectedAccount;
+                    currentLogin = new Storage(storage.Folder).LoadSettings().SelectedAccount;
                 }
                 // This guard stops a second launch while an update or login is running.
                 if (busy || loginCancellation != null) return;
@@ -350,7 +352,7 @@ namespace Brinevan {
                 // A world snapshot taken before login is compared with one taken after a cancelled
                 // login.
                 if (!activeClient.IsUe5) snapshotBeforeLogin = await FetchWorldSnapshot(socksPort, gatewayToken, cancelCurrent.Token);
-                var launched = await new ClientLauncher().Launch(play, storage.Folder, settings.LauncherIp, message => SetStatus(Locale.T(message), Locale.T("Постарайтесь не закрывать окно клиента"), 0), loginCancellation.Token);
+                var launched = await new ClientLauncher(clientFolder).Launch(play, storage.Folder, settings.LauncherIp, message => SetStatus(Locale.T(message), Locale.T("Постарайтесь не закрывать окно клиента"), 0), loginCancellation.Token);
                 // loginCancellation is cleared before SetBusy(false), because SetBusy re-enables
                 // update actions only when no login is pending.
                 loginCancellation = null; proxy = launched.Proxy; supportSending = true; SetBusy(false);
@@ -416,8 +418,8 @@ namespace Brinevan {
 
         void StartSelfUpdateMonitoring() {
             CheckSelfUpdate = delegate(CancellationToken token) { return new SelfUpdateService(null).PrepareAsync(GitHubConfig(), SelfUpdateRoot, token); };
-            // The first self-update check runs five minutes after the window loads.
-            Window.Loaded += async delegate { await Task.Delay(TimeSpan.FromMinutes(5)); await RefreshSelfUpdateAsync(); };
+            // The check loop (cleanup, 5-second tick, first check) starts once the window has loaded.
+            Window.Loaded += delegate { StartSelfUpdateChecks(); };
             Window.Closing += delegate { StopSelfUpdate(); };
             Window.Closed += delegate { if (selfUpdateTimer != null) selfUpdateTimer.Stop(); StopSelfUpdate(); };
         }
@@ -443,23 +445,6 @@ namespace Brinevan {
             // Any visible owned window, such as an open dialog, also blocks installing.
             get { return !closed && !closeRequested && !switchingClient && !busy && !supportSending && !reportingError && loginCancellation == null && !Window.OwnedWindows.Cast<Window>().Any(w => w.IsVisible); }
         }
-        internal async Task RefreshSelfUpdateAsync() {
-            // Only one check runs at a time, and none runs while an update is already prepared or
-            // installing.
-            if (closed || selfUpdateCancellation != null || selfInstalling || pendingSelfUpdate != null) return;
-            // The source is stored so that StopSelfUpdate can cancel a running check.
-            var cancel = new CancellationTokenSource(); selfUpdateCancellation = cancel;
-            try {
-                PreparedUpdater update; await Lifetime.ShieldAsync(delegate { return CheckSelfUpdate(cancel.Token); }, out update);
-                // If a close was requested during the check, the update is discarded. If
-                // installing is not allowed now, it is kept for later.
-                if (closeRequested) DiscardSelfUpdate();
-                else if (update != null && CanInstallSelfUpdate) { pendingSelfUpdate = update; InstallPreparedSelfUpdate(); }
-                else pendingSelfUpdate = update;
-            } catch (OperationCanceledException) { DiscardSelfUpdate(); }
-            catch (Exception e) { DiscardSelfUpdate(); updaterLog.Write("Self-update check failed: " + e.Message); } finally { if (ReferenceEquals(selfUpdateCancellation, cancel)) selfUpdateCancellation = null; cancel.Dispose(); }
-        }
-
         string AdminKeyFile { get { return Path.Combine(storage.Folder, "admin", "upload_key"); } }
     }
 }

@@ -12,6 +12,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using TalroNo;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Brinevan
 {

@@ -315,9 +315,26 @@ namespace Brinevan
                 publish.Click += async delegate { await publishFiles(null, false); };
                 Button publishChanged = Button(panel, Locale.T("Опубликовать изменения"));
                 publishChanged.Click += async delegate { await publishFiles(null, true); };
+                // The selected-files and updater handlers share this window's state, its running
+                // publication included.
+                PublisherDialog more = new PublisherDialog { dialog = dialog, status = status, publicationMode = publicationMode, readDirectory = readDirectory, publishFiles = publishFiles,
+                    read = read, persist = persist, token = token, cancel = cancel, publicationControls = publicationControls, getOperation = () => operation, setOperation = value => operation = value };
+                Button(panel, Locale.T("Опубликовать выбранные файлы")).Click += more.AddFilesClick;
+                Button(panel, Locale.T("Опубликовать этот апдейтер")).Click += more.PublishUpdaterClick;
             }
 
             dialog.ShowDialog();
+
+            // This window's own helpers. As local functions they hide the types Label, Directory
+            // and Button in this method only, which is why System.IO.Directory is written in full.
+            TextBlock Description(Panel parent, string text = "") { TextBlock block = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Brush("#A4A5A5"), Margin = new Thickness(0, 2, 0, 18), LineHeight = 21 }; parent.Children.Add(block); return block; }
+            TextBlock Label(Panel parent, string text) { TextBlock label = new TextBlock { Text = text, FontSize = 12, Foreground = Brush("#C1C1C2"), Margin = new Thickness(0, 14, 0, 7) }; parent.Children.Add(label); return label; }
+            TextBox Text(Panel parent, string label, string value) { Label(parent, label); TextBox box = new TextBox { Text = value ?? "" }; parent.Children.Add(box); return box; }
+            // Appends a label, a text box and a browse button, in that order; the caller wires the button.
+            TextBox Directory(Panel parent, string label, string value, bool readOnly) { TextBox box = Text(parent, label, value); box.IsReadOnly = readOnly; Button(parent, Locale.T("Выбрать папку…")); return box; }
+            CheckBox Checkbox(Panel parent, string text, bool value) { CheckBox box = new CheckBox { Content = text, IsChecked = value, Margin = new Thickness(0, 14, 0, 0) }; parent.Children.Add(box); return box; }
+            PasswordBox Password(Panel parent, string label, bool saved) { Label(parent, label + (saved ? " ✓" : "")); PasswordBox box = new PasswordBox(); parent.Children.Add(box); return box; }
+            Button Button(Panel parent, string text) { Button button = new Button { Content = text, Margin = new Thickness(0, 12, 0, 0) }; parent.Children.Add(button); return button; }
         }
     }
 }

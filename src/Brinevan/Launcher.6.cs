@@ -31,14 +31,16 @@ async Task ChooseLaunchOptions(){
 // A non-null loginCancellation also marks a probe in progress. Cancellation is checked again after
 // the probe so a cancelled run shows no options. A close requested during the probe is carried out
 // in finally.
-if(!busy&&loginCancellation==null){StopVersionCheck();loginCancellation=new CancellationTokenSource();SetLaunchBusy(true);try{var system=Path.GetDirectoryName(AutoLogin.SelectExecutable(clientFolder,settings.Executable));SetStatus(Locale.T("Проверка видеокарты"),Locale.T("Проверяем доступность Vulkan"));var support=await Task.Run(()=>RendererProbe.Check(system,storage.Folder,loginCancellation.Token));loginCancellation.Token.ThrowIfCancellationRequested();ShowLaunchOptions(support);}catch(OperationCanceledException){}catch(Exception error){Notice(error.Message);}finally{loginCancellation.Dispose();loginCancellation=null;SetLaunchBusy(false);UpdateSettingsStatus();if(closeRequested)Window.Close();}}
+if(!busy&&loginCancellation==null){StopVersionCheck();loginCancellation=new CancellationTokenSource();SetLaunchBusy(true);try{var system=Path.GetDirectoryName(AutoLogin.SelectExecutable(clientFolder,settings.Executable));SetStatus(Locale.T("Проверка видеокарты"),Locale.T("Проверяем доступность Vulkan"),0);var support=await Task.Run(()=>RendererProbe.Check(system,storage.Folder,loginCancellation.Token));loginCancellation.Token.ThrowIfCancellationRequested();ShowLaunchOptions(support);}catch(OperationCanceledException){}catch(Exception error){Notice(error.Message);}finally{loginCancellation.Dispose();loginCancellation=null;SetLaunchBusy(false);UpdateSettingsStatus();if(closeRequested)Window.Close();}}
 }
 async void UpdateClicked(){
 // A click while busy cancels the running update instead of starting another.
 if(busy)cancellation.Cancel();else await Update(false);
 }
 async void PlayClicked(){
-await Play();
+// For the embedded GitHub source Play only finishes a login prepared earlier, and nothing prepares
+// one, so that source launches through PerformLoginAsync (options, renderer, autologin).
+if(IsGitHubSource)await PerformLoginAsync();else await Play();
 }
 sealed partial class PublisherDialog{
 internal async void AddFilesClick(object sender,RoutedEventArgs e){
@@ -64,7 +66,7 @@ public async void ChooseLaunch(object s,RoutedEventArgs e){
 dialog.Close();await launcher.ChooseLaunchOptions();
 }
 public async void ForceUpdate(object s,RoutedEventArgs e){
-dialog.Close();await launcher.Update(true);
+dialog.Close();await launcher.StartUpdate(true);
 }
 }
 }

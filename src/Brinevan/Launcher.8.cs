@@ -57,9 +57,7 @@ namespace Brinevan
                     // language or renderer isn't one of the values handled here. For example, a
                     // remembered "dxvk" skips this check, but a remembered "vulkan" forces the
                     // dialog.
-                    bool askOptions = !settings.RememberLaunchChoice ||
-                        settings.GameLanguage != "ru" && settings.GameLanguage != "e" ||
-                        settings.Renderer != "native" && settings.Renderer != "dxvk";
+                    bool askOptions = GameOptions.MustAsk(settings);
                     // A remembered dxvk choice still needs the Vulkan probe. If Vulkan is gone,
                     // the dialog reopens instead of starting a renderer that can't run.
                     if (askOptions || settings.Renderer == "dxvk")
@@ -82,7 +80,7 @@ namespace Brinevan
                     loginCancellation.Token.ThrowIfCancellationRequested();
 
                     Account account = accounts.FirstOrDefault(
-                        candidate => string.Equals(candidate.Email, settings.LastAccountEmail, StringComparison.OrdinalIgnoreCase));
+                        candidate => candidate.Id == settings.SelectedAccount);
                     if (account != null)
                     {
                         AutoLogin.VerifyClient(executablePath);

@@ -11,7 +11,7 @@ namespace Brinevan
 {
     public sealed partial class Launcher
     {
-        private async Task PollSupportAsync()
+        internal async Task PollSupportAsync()
         {
             // Overlapping polls are skipped rather than queued, so a caller may get back without
             // fresh history.
@@ -249,7 +249,7 @@ namespace Brinevan
         private async void UpdateFromActions()
         {
             CloseUpdateActions();
-            await Update(true);
+            await StartUpdate(true);
         }
 
         private async Task StopBackgroundWorkAsync()

@@ -56,7 +56,7 @@ namespace Brinevan
             }
             await RefreshVersionAsync();
             if (button.IsChecked != true) return;
-            SetUpdateActionsEnabled(availability == TalroNo.UpdateAvailability.UpToDate);
+            SetUpdateActionsEnabled(availability == TalroNo.UpdateAvailability.Current);
         }
     }
 }

@@ -22,10 +22,10 @@ namespace Brinevan
         internal async Task SendSupportAsync()
         {
             // A null Text is treated as empty.
-            var text = (Find<TextBox>("SupportInput").Text ?? "").Trim();
+            var text = (supportInput.Text ?? "").Trim();
             var attachment = supportAttachment;
             if (Window.Title == "L2CHILL Launcher") Begin("Support", "Проверяем обращение в Support Chat.");
-            await SendSupportMessageAsync(text, attachment, Find<TextBox>("SupportInput"), true);
+            await SendSupportMessageAsync(text, attachment, supportInput, true);
             if (Window.Title == "L2CHILL Launcher") Done("Сообщение отправлено");
         }
 
@@ -34,87 +34,11 @@ namespace Brinevan
             // Skips blank text and the last reported message, whether it is still sending or its
             // delivery after a timeout was never confirmed.
             if (string.IsNullOrWhiteSpace(message) || message == lastReportedSupportMessage) return;
-            await SendSupportMessageAsync(message, null, null, false);
-        }
-
-        /// <summary>
-        /// The message is remembered in lastReportedSupportMessage before the send and cleared on
-        /// success. While it is in flight, SendSupportErrorAsync ignores the same text. The id is a
-        /// new Guid for each call so a timed-out send can be looked up on the server.
-        /// </summary>
-        private async Task SendSupportMessageAsync(string message, SupportChatAttachment attachment, TextBox sendingInput, bool clearDraft)
-        {
-            var oldReportError = lastReportedSupportMessage;
-            var id = Guid.NewGuid().ToString();
+            // Remembered while in flight; kept after a cancel or timeout, when delivery is unknown.
             lastReportedSupportMessage = message;
-            supportSending = true;
-            supportPendingText = message;
-            supportFailedText = null;
-            SupportCompose(clearDraft ? Locale.T("Отправка") : null, clearDraft);
-            try
-            {
-                await supportClient.SendMessageAsync(message, settings.SupportTelegram, attachment, id);
-                lastReportedSupportMessage = null;
-                supportPendingText = null;
-                supportFailedText = null;
-                if (clearDraft)
-                {
-                    supportAttachment = null;
-                    if (sendingInput != null) sendingInput.Clear();
-                }
-                SupportCompose(Locale.T("Отправлено"));
-                await LoadSupportMessagesAsync(false);
-            }
-            catch (Exception error)
-            {
-                // After a timeout, delivery is unknown, so the earlier remembered message is
-                // restored. Any other error clears it so the same text can be reported again.
-                lastReportedSupportMessage = String.Equals(error.Message, "NETWORK_TIMEOUT") ? oldReportError : null;
-                supportPendingText = null;
-                supportFailedText = clearDraft ? message : null;
-                SupportCompose(SupportError(error));
-                // A timeout does not mean the message was lost. The server is asked by id, and
-                // both "confirmed" and "duplicate" count as delivered.
-                if (error.Message == "NETWORK_TIMEOUT")
-                {
-                    try
-                    {
-                        var result = await supportClient.ConfirmationStatusAsync(id);
-                        if (string.Equals(result.Status, "confirmed", StringComparison.Ordinal) ||
-                            string.Equals(result.Status, "duplicate", StringComparison.Ordinal))
-                        {
-                            lastReportedSupportMessage = null;
-                            supportPendingText = null;
-                            supportFailedText = null;
-                            SupportCompose(Locale.T("Отправлено"));
-                            await LoadSupportMessagesAsync(false);
-                            return;
-                        }
-                    }
-                    catch (Exception confirmationError)
-                    {
-                        AppLog.Error("Не удалось проверить результат отправки", confirmationError);
-                    }
-                    // Still unconfirmed: a user draft keeps its text in supportFailedText and
-                    // shows a warning, then the exception is rethrown. An automatic report
-                    // remembers the text so it is not sent twice, and the exception is swallowed.
-                    if (clearDraft)
-                        SupportCompose(Locale.T("Результат отправки не подтвержден. Проверьте историю перед повторной отправкой."), true);
-                    else
-                    {
-                        lastReportedSupportMessage = message;
-                        return;
-                    }
-                }
-                // Every other failure reaches the caller. The finally block still clears
-                // supportSending and refreshes the UI.
-                throw;
-            }
-            finally
-            {
-                supportSending = false;
-                SupportUi();
-            }
+            try { await SendSupportTextAsync(message); }
+            catch (Exception error) when (!(error is OperationCanceledException)) { lastReportedSupportMessage = null; throw; }
+            lastReportedSupportMessage = null;
         }
 
         /// <summary>

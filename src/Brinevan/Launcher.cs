@@ -19,6 +19,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using TalroNo;
+using HttpClient = System.Net.Http.HttpClient;
 
 namespace Brinevan {
     public sealed partial class Launcher {
@@ -119,7 +120,7 @@ namespace Brinevan {
                 try {
                     // Rewinds an ended video before playing so reactivating the window starts it
                     // again.
-                    if (media.HasMediaEnded) media.Position = TimeSpan.Zero;
+                    if (media.NaturalDuration.HasTimeSpan && media.Position >= media.NaturalDuration.TimeSpan) media.Position = TimeSpan.Zero;
                     media.Play();
                 } catch (Exception error) {
                     TalroNo.FileLog.Write("hero-video", "play: " + error.GetType().Name);
@@ -408,29 +409,9 @@ namespace Brinevan {
 
         internal async Task ShowUpdaterErrorAsync(Exception error, string operation, string diagnostic = null) {
             TalroNo.FileLog.Write("updater/" + operation, diagnostic ?? error.ToString());
-            if (ClientProfiles.Active.IsDrameVex) TalroNo.ErrorService.ConfigureDefaultIfNeeded();
-            if (ConfirmErrorReport != null && !ConfirmErrorReport(error.Message)) return;
-            // Blocks a second report while one is still being sent. The log line above is written
-            // in every case, even when the user declines or a report is already running.
-            if (reportingError) return;
-            reportingError = true;
-            try {
-                // With a caller-supplied diagnostic only the single main report is built.
-                // Otherwise file diagnostics may follow in extra parts.
-                var reports = diagnostic == null ? BuildErrorReports(error, operation) :
-                    new System.Collections.Generic.List<string> { BuildErrorReport(error, operation) };
-                var notification = TalroNo.ErrorService.BuildNotification(
-                    reports, null, "app-updater");
-                // Opens support right away with the friendly text. A second call with true passes
-                // the send status once sending has finished.
-                OpenErrorSupport?.Invoke(FriendlyError(error), false);
-                var status = await TalroNo.ErrorService.SendAsync(notification);
-                OpenErrorSupport?.Invoke(status + "\n\n" + FriendlyError(error), true);
-            } catch (Exception reportingError) {
-                TalroNo.FileLog.Write("error-report", reportingError.ToString());
-            } finally {
-                reportingError = false;
-            }
+            // The log line is written in every case; consent, the report through the support
+            // chat and its outcome are ReportErrorAsync's.
+            await ReportErrorAsync(error, operation, diagnostic);
         }
 
         bool IsGitHubSource { get { return SelfHostedSource.IsSourceUrl(settings.ManifestSource); } }
@@ -480,7 +461,7 @@ namespace Brinevan {
                 // picker ends with FileNotFoundException.
                 while (true) {
                     if (!Directory.Exists(clientFolder))
-                        throw new System.IO.DirectoryNotFoundException(Locale.T("Папка не найдена:\n" + clientFolder));
+                        throw new System.IO.DirectoryNotFoundException(Locale.T("Папка не найдена:\n") + clientFolder);
                     var exe = Path.Combine(clientFolder, ClientProfiles.Active.Executable);
                     if (File.Exists(exe)) return clientFolder;
                     if (choose) {
@@ -493,7 +474,7 @@ namespace Brinevan {
                             continue;
                         }
                     }
-                    throw new System.IO.FileNotFoundException(Locale.T("В папке не найден " + ClientProfiles.Active.Executable));
+                    throw new System.IO.FileNotFoundException(Locale.T("В папке не найден ") + ClientProfiles.Active.Executable);
                 }
             };
             var extensions = Field(panel, Locale.T("Не публиковать расширения · через запятую"), config.ExcludedExtensions);
@@ -541,7 +522,7 @@ namespace Brinevan {
                     operation = "settings.save";
                     status.Text = Locale.T("Настройки сохранены");
                 } catch (Exception error) {
-                    status.Text = Locale.T("Сохранить не удалось:\n" + error.Message);
+                    status.Text = Locale.T("Сохранить не удалось:\n") + error.Message;
                     ShowUpdaterErrorAsync(error, "settings.save");
                 }
             };
@@ -561,7 +542,7 @@ namespace Brinevan {
                     var readyDirectory = readDirectory(true);
                     if (ClientProfiles.Active.IsUe5 &&
                         new FileManifestBuilder(readyDirectory).GetFilesModifiedSinceLastLauncher().Count == 0) {
-                        throw new System.IO.FileNotFoundException(Locale.T("В папке не найден " + ClientProfiles.Active.Executable));
+                        throw new System.IO.FileNotFoundException(Locale.T("В папке не найден ") + ClientProfiles.Active.Executable);
                     }
                     if (delete.IsChecked == true) {
                         var deleted = new UpdatePublisher(selectedConfig.Repository, selectedConfig.ReleaseTag,

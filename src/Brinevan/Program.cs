@@ -39,6 +39,8 @@ namespace Brinevan
                     case "--probe": return SelfHostedProbe.Run(args[1], int.Parse(args[2]));
                     case "--server-admin-probe": return ServerAdminProbe.Run(args[1], args[2], args[3]);
                     case "--render": return Render(args[1]);
+                    case "--recover": Console.WriteLine(new ServerPublisher(args.Length > 1 ? args[1] : CurrentDirectory).Command("recover", System.Threading.CancellationToken.None)); return 0;
+                    case SelfUpdateInstall.Mode: return SelfUpdateInstall.Run(args[1]);
                 }
             }
             catch (Exception error)
@@ -55,8 +57,21 @@ namespace Brinevan
         [MethodImpl(MethodImplOptions.NoInlining)]
         static int StartWindow()
         {
-            // TODO(window): the application with its styles and the Launcher's window.
-            return 0;
+            // The application ends when the launcher window closes; the Launcher adds the styles.
+            var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose };
+            return app.Run(CreateLauncher().Window);
+        }
+
+        /// <summary>
+        /// The launcher on the player's profile (settings, encrypted accounts, caches) in the
+        /// per-user local data folder, and on the client folder TalroNo.exe runs from.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static Launcher CreateLauncher()
+        {
+            var profile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalroNo");
+            Directory.CreateDirectory(profile);
+            return new Launcher(new Storage(profile), true, CurrentDirectory, true, true);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -76,7 +91,8 @@ namespace Brinevan
         [MethodImpl(MethodImplOptions.NoInlining)]
         static int Render(string output)
         {
-            // TODO(window): Launcher.Render on a window built like StartWindow's.
+            // The window is never shown, so nothing that waits for it to load starts.
+            CreateLauncher().Render(output);
             return 0;
         }
     }

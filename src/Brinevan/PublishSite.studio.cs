@@ -15,7 +15,7 @@ namespace Brinevan
         {
             /// <summary>Запускает работу на сервере, спрашивая ключ, если его ещё нет, и защищает от двойного запуска,
             /// пока предыдущее не закончилось.</summary>
-            async Task Run(Func<ServerPublisher, IProgress<string>, CancellationToken, Task> work)
+            async Task run(Func<ServerPublisher, IProgress<string>, CancellationToken, Task> work)
             {
                 // A non-null operation means a run is still in progress, so a second click returns
                 // silently until the finally block clears it.

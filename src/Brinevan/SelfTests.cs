@@ -289,6 +289,13 @@ namespace Brinevan
             LaunchOptionsTests.Run(folder, assert);
             VoiceUiStateCleanupTests.Run(folder, assert);
             DownloadTests.Run(folder, assert);
+            SyncServiceTests.Run(folder, assert);
+            ServerPublisherTests.Run(folder, assert);
+            UpdateServiceTests.Run(folder, assert);
+            LocaleTests.Run(assert);
+            SupportTests.Run(folder, assert);
+            DnsRetryTests.Run(assert);
+            SelfUpdateTests.Run(folder, assert);
             // This file is written only when every check passed.
             File.WriteAllLines(output, results.Concat(new[]{"ALL " + results.Count +
                 " CHECKS PASSED", "Fixtures: " + folder}));

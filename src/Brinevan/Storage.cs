@@ -17,6 +17,10 @@ namespace Brinevan {
         public string GameLanguage { get; set; }
         public string Renderer { get; set; }
         public bool RememberLaunchChoice { get; set; }
+        /// <summary>Access token for a manifest source that needs one; like ManifestSource it is never written to settings.json.</summary>
+        public string ManifestToken { get; set; }
+        /// <summary>Login server the launch proxy forwards to; null uses L2ChillHardLaunch.DefaultLoginHost. Read from settings.json like ManifestSource.</summary>
+        public string LauncherIp { get; set; }
         public Settings() { Executable = "system/l2.exe"; ManifestSource = ""; UiLanguage = "ru"; GameLanguage = "ru"; Renderer = "native"; }
     }
     public sealed class SupportDraft { public string Login { get; set; } public string Subject { get; set; } public string Message { get; set; } }
@@ -24,6 +28,8 @@ namespace Brinevan {
     public sealed class Storage {
         public readonly string Folder;
         public Storage(string folder) { Folder = folder; }
+        /// <summary>The GitHub token is never written to disk, so there is never a saved one.</summary>
+        public bool HasGitHubToken { get { return false; } }
         /// <summary>
         /// MaxJsonLength is 4 * 1024 * 1024 = 4,194,304 characters. Longer JSON fails to serialize
         /// or deserialize.
@@ -38,8 +44,11 @@ namespace Brinevan {
             string path = Path.Combine(Folder, "settings.json");
             if (!File.Exists(path)) return new Settings();
             string source = File.ReadAllText(path);
-            try { Settings loaded = Json().Deserialize<Settings>(source); if (loaded != null) return loaded; }
+            // Mono reads truncated JSON as a member set to null and reports a wrong top-level
+            // type as InvalidCastException; both are unparsable settings too.
+            try { Settings loaded = Json().Deserialize<Settings>(source); if (loaded != null && loaded.UiLanguage != null) return loaded; }
             catch (ArgumentException) { }
+            catch (InvalidCastException) { }
             catch (InvalidOperationException) { }
             catch (FormatException) { }
             catch (MissingMethodException) { }
@@ -59,6 +68,10 @@ namespace Brinevan {
         public SupportDraft LoadSupportDraft() { string path = Path.Combine(Folder, "support-draft.dat"); if (!File.Exists(path)) return new SupportDraft(); byte[] bytes = ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.CurrentUser); try { return Json().Deserialize<SupportDraft>(Encoding.UTF8.GetString(bytes)); } finally { Array.Clear(bytes, 0, bytes.Length); } }
         public void SaveSupportDraft(SupportDraft draft) { byte[] bytes = Encoding.UTF8.GetBytes(Json().Serialize(draft)); try { WriteAtomic(Path.Combine(Folder, "support-draft.dat"), ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser)); } finally { Array.Clear(bytes, 0, bytes.Length); } }
 
+        /// <summary>Writes the settings, then the encrypted accounts.</summary>
+        public void Save(Settings settings, List<Account> accounts) { SaveSettings(settings); SaveAccounts(accounts); }
+        /// <summary>Keeps the manifest revision the profile last planned in full.</summary>
+        internal void SaveManifest(ManifestCache cache) { WriteAtomic(Path.Combine(Folder, ManifestCache.FileName), Encoding.UTF8.GetBytes(Json().Serialize(new { cache.Revision }))); }
         public List<Account> LoadAccounts() {
             string path = Path.Combine(Folder, "accounts.dat");
             if (!File.Exists(path)) return new List<Account>();

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 namespace Brinevan {
-    public sealed class Manifest { public string version { get; set; } public List<ManifestFile> files { get; set; } }
+    public sealed class Manifest { public string version { get; set; } public List<ManifestFile> files { get; set; } public string Revision { get; set; } }
     public sealed class ManifestFile { public string path { get; set; } public long size { get; set; } public string sha256 { get; set; } public string url { get; set; } }
     /// <summary>
     /// Remaining is optional and stays null unless a caller passes it.

@@ -23,7 +23,7 @@ namespace TalroNo {
       }
     }
 
-    public async Task<GitHubRelease> GetReleaseByTagAsync(RepositoryRef repository, string tag, string token, CancellationToken cancellationToken, bool publicMetadata = false) {
+    public async Task<GitHubRelease> GetReleaseApiAsync(RepositoryRef repository, string tag, string token, CancellationToken cancellationToken, bool publicMetadata = false) {
       string requestUrl = "https://api.github.com/repos/" + Escape(repository.Owner) + "/" + Escape(repository.Name) + "/releases/tags/" + Escape(tag);
       using (HttpResponseMessage response = await SendAsync(HttpMethod.Get, requestUrl, null, null, token, cancellationToken).ConfigureAwait(false)) {
         if (response.StatusCode == HttpStatusCode.NotFound) return null;

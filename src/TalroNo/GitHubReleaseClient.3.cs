@@ -15,7 +15,7 @@ namespace TalroNo
         /// <summary>
         /// Buffers the whole asset in memory, so this suits only small files.
         /// </summary>
-        private async Task<byte[]> DownloadCoreAsync(GitHubAsset asset, string token, CancellationToken cancellationToken)
+        internal async Task<byte[]> DownloadAssetBytesAsync(GitHubAsset asset, string token, CancellationToken cancellationToken)
         {
             if (asset == null || string.IsNullOrWhiteSpace(asset.browser_download_url))
             {

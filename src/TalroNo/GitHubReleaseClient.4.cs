@@ -11,7 +11,7 @@ namespace TalroNo
 {
     sealed partial class GitHubReleaseClient : IDisposable
     {
-        public async Task<GitHubAsset> UploadReleaseAssetAsync(
+        public async Task<GitHubAsset> UploadBytesAsync(
             RepositoryRef repository,
             GitHubRelease release,
             string assetName,
@@ -72,7 +72,7 @@ namespace TalroNo
             }
         }
 
-        public async Task<GitHubAsset> UpdateReleaseAssetNameAsync(
+        public async Task<GitHubAsset> RenameAssetAsync(
             RepositoryRef repository,
             long assetId,
             string name,
@@ -127,7 +127,7 @@ namespace TalroNo
             }
         }
 
-        public async Task DeleteReleaseAssetAsync(
+        public async Task DeleteAssetAsync(
             RepositoryRef repository,
             long assetId,
             string token,
@@ -299,7 +299,7 @@ namespace TalroNo
         /// progress gets the running byte count and totalBytes unchanged. If totalBytes is wrong or
         /// zero, the two values do not line up.
         /// </summary>
-        static async Task Copy(
+        static async Task CopyToAsync(
             Stream input,
             Stream output,
             long totalBytes,

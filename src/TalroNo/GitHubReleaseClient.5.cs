@@ -103,7 +103,7 @@ namespace TalroNo
             return null;
         }
 
-        private static async System.Threading.Tasks.Task<string> ReadResponseTextAsync(HttpResponseMessage response)
+        private static async System.Threading.Tasks.Task<string> ReadBodyAsync(HttpResponseMessage response)
         {
             return response.Content != null
                 ? await response.Content.ReadAsStringAsync().ConfigureAwait(false)

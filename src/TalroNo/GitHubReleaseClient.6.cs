@@ -17,11 +17,11 @@ namespace TalroNo
     // Минимальный клиент GitHub Releases API для programmatic update checker.
     internal sealed partial class GitHubReleaseClient : IDisposable
     {
-        public async Task<GitHubRelease> GetReleaseIndexAsync(RepositoryRef repository, string tag, string name, CancellationToken token)
+        public async Task<GitHubRelease> ReadPublicIndexAssetAsync(RepositoryRef repository, string tag, string name, CancellationToken token)
         {
             string url = AssetUrl(repository, tag, name);
             using (HttpResponseMessage response = await SendAsync(HttpMethod.Get, url, null,
-                completion: HttpCompletionOption.ResponseHeadersRead, cancellationToken: token)
+                HttpCompletionOption.ResponseHeadersRead, null, token)
                 .ConfigureAwait(false))
             {
                 // A missing asset means no index is published, and the caller gets null.

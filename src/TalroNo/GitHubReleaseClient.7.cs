@@ -22,7 +22,7 @@ namespace TalroNo
         /// only when no asset has the current index name and the asset with previousId still has
         /// the previous-index name. Both fetch and rename share one 30-second timeout.
         /// </summary>
-        async Task CleanupOwnPreviousManifestIndexAsync(RepositoryRef repository, GitHubRelease release,
+        async Task RestoreReleaseIndexAsync(RepositoryRef repository, GitHubRelease release,
             long previousId, string token)
         {
             using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
@@ -48,7 +48,7 @@ namespace TalroNo
         /// missing or replaced, or if the asset's id and name no longer both match. More than one
         /// match throws.
         /// </summary>
-        async Task CleanupOwnPreviousManifestIndexOnlyAsync(RepositoryRef repository, GitHubRelease release,
+        async Task CleanupPendingReleaseIndexAsync(RepositoryRef repository, GitHubRelease release,
             string name, GitHubAsset pending, string token)
         {
             using (var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(30)))
@@ -58,7 +58,7 @@ namespace TalroNo
                 if (latest == null || latest.id != release.id)
                     return;
 
-                var asset = latest.assets.SingleOrDefault(candidate => candidate.id == pending.id &&
+                var asset = latest.assets.SingleOrDefault(candidate => (pending == null || candidate.id == pending.id) &&
                     candidate.name == name);
                 if (asset != null)
                 {

@@ -62,9 +62,9 @@ namespace TalroNo
         /// Progress callbacks give a running total, so only the growth since the last call is
         /// passed on: 100 then 250 becomes 100 and 150.
         /// </summary>
-        private async Task<byte[]> ReadRangeAsync(GitHubAsset asset,long offset,int length,CancellationToken token){using(await Transfers.EnterAsync(token).ConfigureAwait(false))using(var response=await OpenRangeAsync(asset,offset,length,token).ConfigureAwait(false)) using(var input=await response.Content.ReadAsStreamAsync().ConfigureAwait(false)) using(var output=new MemoryStream(length)){var previous=0L;await CopyExactAsync(input,output,length,(done,total)=>{Transfers.Received(done-previous);previous=done;},token,true).ConfigureAwait(false);return output.ToArray();}}
+        internal async Task<byte[]> ReadRangeAsync(GitHubAsset asset,long offset,int length,CancellationToken token){using(await Transfers.EnterAsync(token).ConfigureAwait(false))using(var response=await OpenRangeAsync(asset,offset,length,token).ConfigureAwait(false)) using(var input=await response.Content.ReadAsStreamAsync().ConfigureAwait(false)) using(var output=new MemoryStream(length)){var previous=0L;await CopyExactAsync(input,output,length,(done,total)=>{Transfers.Received(done-previous);previous=done;},token,true).ConfigureAwait(false);return output.ToArray();}}
 
-        private async Task DownloadRangeAsync(GitHubAsset asset,long offset,long length,string destination,Action<long,long> progress,CancellationToken token)
+        internal async Task DownloadResumableRangeAsync(GitHubAsset asset,long offset,long length,string destination,Action<long,long> progress,CancellationToken token)
         {
             await DownloadRangeOnceAsync(asset,offset,length,destination,progress,token).ConfigureAwait(false);
         }
