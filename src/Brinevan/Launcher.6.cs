@@ -35,7 +35,7 @@ if(!busy&&loginCancellation==null){StopVersionCheck();loginCancellation=new Canc
 }
 async void UpdateClicked(){
 // A click while busy cancels the running update instead of starting another.
-if(busy)cancellation.Cancel();else await Update(false);
+if(busy)cancellation.Cancel();else await StartUpdate(false);
 }
 async void PlayClicked(){
 // For the embedded GitHub source Play only finishes a login prepared earlier, and nothing prepares

@@ -58,7 +58,7 @@ namespace Brinevan
 
             // The views are embedded XAML read at run time: compiled XAML would need the build to
             // resolve System.Web for the markup compiler.
-            using (var view = Program.Resource("LauncherWindow.xml")) Window = (Window)XamlReader.Load(view);
+            using (var view = Program.Resource("LauncherWindow.xaml")) Window = (Window)XamlReader.Load(view);
             localizedControls = new List<Action>();
             CollectLocalizedTexts(Window);
             LoadBannerImage("HeroImage", "banner.png");
@@ -90,7 +90,7 @@ namespace Brinevan
         {
             var app = Application.Current ?? new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             if (stylesLoaded) return;
-            using (var styles = Program.Resource("Styles.xml"))
+            using (var styles = Program.Resource("Styles.xaml"))
                 app.Resources.MergedDictionaries.Add((ResourceDictionary)XamlReader.Load(styles));
             stylesLoaded = true;
         }

@@ -39,7 +39,7 @@ namespace Brinevan
                     case "--probe": return SelfHostedProbe.Run(args[1], int.Parse(args[2]));
                     case "--server-admin-probe": return ServerAdminProbe.Run(args[1], args[2], args[3]);
                     case "--render": return Render(args[1]);
-                    case "--recover": Console.WriteLine(new ServerPublisher(args.Length > 1 ? args[1] : CurrentDirectory).Command("recover", System.Threading.CancellationToken.None)); return 0;
+                    case "--recover": Console.WriteLine(new ServerPublisher(args.Length > 1 ? args[1] : CurrentDirectory).Command("recover", System.Threading.CancellationToken.None).Trim()); return 0;
                     case SelfUpdateInstall.Mode: return SelfUpdateInstall.Run(args[1]);
                 }
             }

@@ -154,8 +154,8 @@ namespace Brinevan
         }
 
         /// <summary>
-        /// Removes finished installs and downloads nobody will install any more. A folder with a
-        /// plan but no "done" marker may still hold a running install step and stays.
+        /// Removes finished installs and downloads nobody will install any more. Only a folder
+        /// whose install step has started ("ready") and not ended ("done") may still be in use.
         /// </summary>
         internal static void CleanCompleted(string root)
         {
@@ -165,7 +165,7 @@ namespace Brinevan
             {
                 Guid id;
                 if (!Guid.TryParseExact(Path.GetFileName(folder), "N", out id)) continue;
-                if (File.Exists(Path.Combine(folder, "install.json")) && !File.Exists(Path.Combine(folder, "done"))) continue;
+                if (File.Exists(Path.Combine(folder, "ready")) && !File.Exists(Path.Combine(folder, "done"))) continue;
                 Directory.Delete(folder, true);
             }
         }

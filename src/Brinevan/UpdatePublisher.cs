@@ -89,17 +89,19 @@ namespace Brinevan
             }
             string self = Path.GetFileName(SelfUpdateInstall.Executable);
             string[] updaters = specificFiles.Where(name => string.Equals(Path.GetFileName(name), self, StringComparison.OrdinalIgnoreCase)).ToArray();
-            foreach (string name in updaters)
+            // "This updater" is the running EXE, wherever the client folder is.
+            if (updaters.Length > 0)
             {
                 log(Locale.T("Публикуем апдейтер…"), "info");
-                await new UpdaterPublisher(UpdaterRepository.BaseUrl(), token, UpdaterPublisher.DefaultTimeout).PublishAsync(publish, Path.Combine(folder, name), cancellation).ConfigureAwait(false);
+                await new UpdaterPublisher(UpdaterRepository.BaseUrl(), token, UpdaterPublisher.DefaultTimeout).PublishAsync(publish, SelfUpdateInstall.Executable, cancellation).ConfigureAwait(false);
             }
             string[] files = specificFiles.Except(updaters).Select(name => Path.Combine(folder, name)).ToArray();
-            if (files.Length == 0) return new PublicationResult { Count = updaters.Length };
+            int sent = updaters.Length > 0 ? 1 : 0;
+            if (files.Length == 0) return new PublicationResult { Count = sent };
             // A selection never deletes anything for players.
             publish.DeleteMissingFiles = false;
             SyncResult selected = await sync.SyncSelectedAsync(publish, token, files, cancellation, null).ConfigureAwait(false);
-            return new PublicationResult { Count = updaters.Length + selected.ChangedFiles };
+            return new PublicationResult { Count = sent + selected.ChangedFiles };
         }
     }
 
