@@ -116,7 +116,7 @@ namespace Brinevan
             Find<Button>("SettingsTop").Click += delegate { ShowSettings(); };
             Find<Button>("OpenSettingsDialog").Click += delegate { ShowSettings(); };
             Find<Button>("ShowDetails").Click += delegate { ShowDetails(); };
-            Find<Button>("CloseSettings").Click += delegate { CloseSettingsPanels(); };
+            Find<Button>("CloseSettings").Click += delegate { ShowPanel(null); };
             Find<Button>("OpenAdminPanel").Click += delegate { OpenAdmin(); };
             Find<Button>("LanguageButton").Click += delegate { ToggleLanguage(); };
             Find<Button>("ClientSelector").Click += delegate { ShowClientSelector(); };
@@ -216,10 +216,7 @@ namespace Brinevan
         /// <summary>The in-window settings panel; Update opens it after a failed check.</summary>
         void OpenSettings()
         {
-            Find<DockPanel>("Settings").Visibility = Visibility.Visible;
-            Find<DockPanel>("Details").Visibility = Visibility.Collapsed;
-            Find<DockPanel>("Admin").Visibility = Visibility.Collapsed;
-            Find<Button>("CloseSettings").Visibility = Visibility.Visible;
+            ShowPanel("Settings");
         }
 
         void ShowDetails()
@@ -227,18 +224,15 @@ namespace Brinevan
             Find<TextBlock>("DetailsText").Text = Locale.T("Папка клиента: ") + clientFolder + "\n" +
                 Locale.T("Папка профиля: ") + storage.Folder + "\n" +
                 Locale.T("Версия апдейтера: ") + SelfUpdateService.CurrentVersion.ToString(3);
-            Find<DockPanel>("Settings").Visibility = Visibility.Collapsed;
-            Find<DockPanel>("Details").Visibility = Visibility.Visible;
-            Find<DockPanel>("Admin").Visibility = Visibility.Collapsed;
-            Find<Button>("CloseSettings").Visibility = Visibility.Visible;
+            ShowPanel("Details");
         }
 
-        void CloseSettingsPanels()
+        /// <summary>Shows one of the Settings, Details and Admin panels, or none when name is null.</summary>
+        void ShowPanel(string name)
         {
-            Find<DockPanel>("Settings").Visibility = Visibility.Collapsed;
-            Find<DockPanel>("Details").Visibility = Visibility.Collapsed;
-            Find<DockPanel>("Admin").Visibility = Visibility.Collapsed;
-            Find<Button>("CloseSettings").Visibility = Visibility.Collapsed;
+            foreach (var panel in new[] { "Settings", "Details", "Admin" })
+                Find<DockPanel>(panel).Visibility = panel == name ? Visibility.Visible : Visibility.Collapsed;
+            Find<Button>("CloseSettings").Visibility = name == null ? Visibility.Collapsed : Visibility.Visible;
         }
 
         /// <summary>
