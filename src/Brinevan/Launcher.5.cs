@@ -327,9 +327,10 @@ namespace Brinevan
 
             // This window's own helpers. As local functions they hide the types Label, Directory
             // and Button in this method only, which is why System.IO.Directory is written in full.
-            TextBlock Description(Panel parent, string text = "") { TextBlock block = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Brush("#A4A5A5"), Margin = new Thickness(0, 2, 0, 18), LineHeight = 21 }; parent.Children.Add(block); return block; }
+            // The window's own Description and Field, with the block Description adds handed back.
+            TextBlock Description(Panel parent, string text = "") { Launcher.Description(parent, text); return (TextBlock)parent.Children[parent.Children.Count - 1]; }
             TextBlock Label(Panel parent, string text) { TextBlock label = new TextBlock { Text = text, FontSize = 12, Foreground = Brush("#C1C1C2"), Margin = new Thickness(0, 14, 0, 7) }; parent.Children.Add(label); return label; }
-            TextBox Text(Panel parent, string label, string value) { Label(parent, label); TextBox box = new TextBox { Text = value ?? "" }; parent.Children.Add(box); return box; }
+            TextBox Text(Panel parent, string label, string value) { return Field(parent, label, value); }
             // Appends a label, a text box and a browse button, in that order; the caller wires the button.
             TextBox Directory(Panel parent, string label, string value, bool readOnly) { TextBox box = Text(parent, label, value); box.IsReadOnly = readOnly; Button(parent, Locale.T("Выбрать папку…")); return box; }
             CheckBox Checkbox(Panel parent, string text, bool value) { CheckBox box = new CheckBox { Content = text, IsChecked = value, Margin = new Thickness(0, 14, 0, 0) }; parent.Children.Add(box); return box; }

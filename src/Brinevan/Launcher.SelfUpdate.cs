@@ -16,17 +16,19 @@ namespace Brinevan
         Task<string> StartSelfUpdate(PreparedUpdater prepared, CancellationToken token)
         {
             string planFile = Path.Combine(prepared.Directory, "install.json");
+            UpdaterInstallPlan plan;
             using (Process current = Process.GetCurrentProcess())
             {
-                SelfUpdateInstall.WritePlan(planFile, new UpdaterInstallPlan
+                plan = new UpdaterInstallPlan
                 {
                     Nonce = Guid.NewGuid().ToString("N"),
                     ProcessId = current.Id,
                     Target = SelfUpdateInstall.Executable,
                     Source = prepared.Candidate
-                });
+                };
             }
-            return SelfUpdateInstall.StartAsync(planFile, prepared.Candidate, token);
+            SelfUpdateInstall.WritePlan(planFile, plan);
+            return SelfUpdateInstall.StartAsync(planFile, plan, token);
         }
 
         /// <summary>

@@ -126,9 +126,7 @@ namespace Brinevan
             /// remembered for the next session.</summary>
             string readFolder()
             {
-                string value = folder.Text.Trim().Trim('"');
-                if (value.Length == 0 || !Directory.Exists(value)) throw new DirectoryNotFoundException(Locale.T("Укажите папку файлов клиента DrameVex."));
-                value = Path.GetFullPath(value);
+                string value = PublicationRoot(folder.Text);
                 if (beg.settings.PublicationFolder != value) beg.SaveFolder(value);
                 return value;
             }
@@ -136,12 +134,7 @@ namespace Brinevan
             /// <summary>The checked exclusion lists, saved as the updater's lists.</summary>
             ServerPublisher.Policy readPolicy()
             {
-                ServerPublisher.Policy policy = ServerPublisher.Policy.Parse(extensions.Text, directories.Text);
-                UpdaterConfig config = ConfigStore.Load();
-                config.ExcludedExtensions = policy.ExcludedExtensions;
-                config.ExcludedDirectories = policy.ExcludedDirectories;
-                ConfigStore.Save(config);
-                return policy;
+                return SavePolicy(extensions.Text, directories.Text);
             }
 
             void lockUi(bool busy)

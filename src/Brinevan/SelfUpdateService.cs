@@ -45,7 +45,7 @@ namespace Brinevan
         /// </summary>
         internal async Task<PreparedUpdater> PrepareAsync(UpdaterConfig config, string root, CancellationToken token)
         {
-            using (GitHubReleaseClient client = handler == null ? new GitHubReleaseClient() : new GitHubReleaseClient(handler, false))
+            using (GitHubReleaseClient client = GitHubReleaseClient.Create(handler))
             {
                 GitHubRelease release = await client.GetReleaseAsync(RepositoryRef.Parse(config.Repository),
                     config.ReleaseTag, null, token).ConfigureAwait(false);
@@ -174,11 +174,10 @@ namespace Brinevan
         /// Starts new.exe in the install mode and returns the plan file once that process runs, so
         /// the window closes only for an EXE that has started.
         /// </summary>
-        internal static async Task<string> StartAsync(string planFile, string candidate, CancellationToken token)
+        internal static async Task<string> StartAsync(string planFile, UpdaterInstallPlan plan, CancellationToken token)
         {
-            UpdaterInstallPlan plan = ReadPlan(planFile);
             string folder = Path.GetDirectoryName(planFile);
-            using (Process process = Process.Start(new ProcessStartInfo(candidate, Mode + " \"" + planFile + "\"")
+            using (Process process = Process.Start(new ProcessStartInfo(plan.Source, Mode + " \"" + planFile + "\"")
                 { UseShellExecute = false, WorkingDirectory = folder }))
             {
                 try

@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using TalroNo;
 
 namespace Brinevan
@@ -93,15 +93,15 @@ namespace Brinevan
             }
 
             /// <summary>True for files that are never published: the updater's own files, keys and
-            /// what the lists exclude. Paths the rules cannot read are kept, so that
-            /// InvalidClientFiles reports them.</summary>
-            internal Func<string, bool> Skips()
+            /// what the lists exclude (only the latter when ownFiles is false). Paths the rules
+            /// cannot read are kept, so that InvalidClientFiles reports them.</summary>
+            internal Func<string, bool> Skips(bool ownFiles = true)
             {
                 ExtensionFilter ext = new ExtensionFilter(ExcludedExtensions);
                 DirectoryFilter dirs = new DirectoryFilter(ExcludedDirectories);
                 return path =>
                 {
-                    try { return PathSafety.IsProtectedUpdaterPath(path) || IsKeyFile(path) || ClientFilePolicy.IsExcluded(path, false, ext, dirs); }
+                    try { return ownFiles && (PathSafety.IsProtectedUpdaterPath(path) || IsKeyFile(path)) || ClientFilePolicy.IsExcluded(path, false, ext, dirs); }
                     catch (Exception error) when (error is InvalidDataException || error is ArgumentException) { return false; }
                 };
             }
@@ -110,6 +110,8 @@ namespace Brinevan
         readonly string keySource;
         readonly string root;
         Policy policy;
+        // Found and read at the first request, not again for every file of a publication.
+        string key;
 
         /// <summary>A key file, or a client folder that holds its key (then it is also the
         /// folder that is compared and published).</summary>
@@ -177,11 +179,7 @@ namespace Brinevan
             string text = ReadKey(key);
             string full = Path.GetFullPath(destination);
             if (String.Equals(Path.GetFullPath(key), full, StringComparison.OrdinalIgnoreCase)) return;
-            Directory.CreateDirectory(Path.GetDirectoryName(full));
-            string temp = full + ".tmp";
-            File.WriteAllText(temp, text + "\n");
-            if (File.Exists(full)) File.Delete(full);
-            File.Move(temp, full);
+            Storage.WriteAtomic(full, Encoding.UTF8.GetBytes(text + "\n"));
         }
 
         string Send(HttpMethod method, string path, HttpContent content, CancellationToken token)
@@ -189,7 +187,7 @@ namespace Brinevan
             using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient { Timeout = Timeout.InfiniteTimeSpan })
             using (HttpRequestMessage request = new HttpRequestMessage(method, Address + path) { Content = content })
             {
-                request.Headers.Add("X-Admin-Key", ReadKey(FindKey(keySource)));
+                request.Headers.Add("X-Admin-Key", key ?? (key = ReadKey(FindKey(keySource))));
                 using (HttpResponseMessage response = client.SendAsync(request, token).GetAwaiter().GetResult())
                 {
                     string body = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -227,7 +225,7 @@ namespace Brinevan
         internal Dictionary<string, Dictionary<string, object>> Published(CancellationToken token)
         {
             string json = Send(HttpMethod.Get, "published", null, token);
-            return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, Dictionary<string, object>>>(json)
+            return JsonStore.Deserialize<Dictionary<string, Dictionary<string, object>>>(json)
                 ?? new Dictionary<string, Dictionary<string, object>>();
         }
 
@@ -394,18 +392,12 @@ namespace Brinevan
             return Task.Run(() =>
             {
                 Report(progress, Locale.T("Читаем опубликованную версию…"));
-                Policy current = CurrentPolicy();
-                ExtensionFilter ext = new ExtensionFilter(current.ExcludedExtensions);
-                DirectoryFilter dirs = new DirectoryFilter(current.ExcludedDirectories);
+                Func<string, bool> excluded = CurrentPolicy().Skips(false);
                 HashSet<string> chosen = new HashSet<string>(selected.Select(c => c.Path), StringComparer.OrdinalIgnoreCase);
                 List<Change> result = new List<Change>(selected);
                 foreach (var pair in Published(token))
-                {
-                    bool extra;
-                    try { extra = !chosen.Contains(pair.Key) && ClientFilePolicy.IsExcluded(pair.Key, false, ext, dirs); }
-                    catch (Exception error) when (error is InvalidDataException || error is ArgumentException) { extra = false; }
-                    if (extra) result.Add(new Change { Path = pair.Key, Hash = Text(pair.Value, "sha256"), Status = Statuses.Delete, Selected = true });
-                }
+                    if (!chosen.Contains(pair.Key) && excluded(pair.Key))
+                        result.Add(new Change { Path = pair.Key, Hash = Text(pair.Value, "sha256"), Status = Statuses.Delete, Selected = true });
                 if (result.Count > selected.Count)
                     Report(progress, Locale.T("Лишних файлов на сервере (по списку исключений): ") + (result.Count - selected.Count));
                 return result;

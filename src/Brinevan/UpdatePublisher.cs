@@ -69,7 +69,8 @@ namespace Brinevan
             if (remote == null) return new List<string>();
             HashSet<string> local = new HashSet<string>(SyncService.FindFiles(folder, new ExtensionFilter(config.ExcludedExtensions),
                 new DirectoryFilter(config.ExcludedDirectories), CancellationToken.None, config.PreserveIni, new ClientScanResult()).Select(f => f.Key), StringComparer.OrdinalIgnoreCase);
-            for (int i = 0; i < remote.Files.Count; i++) progress(i + 1, remote.Files.Count, remote.Files[i].Path);
+            // The caller's thread waits in here, so a report per file would only ever show the last one.
+            if (remote.Files.Count > 0) progress(remote.Files.Count, remote.Files.Count, remote.Files[remote.Files.Count - 1].Path);
             UpdaterConfig deleting = new UpdaterConfig { ExcludedDirectories = config.ExcludedDirectories, DeleteMissingFiles = true };
             return SyncService.RetainOrDeleteMissing(deleting, remote, local, new List<UpdateFileRecord>());
         }
@@ -166,7 +167,7 @@ namespace Brinevan
         {
             UpdaterRelease published = UpdaterRelease.FromFile(executable);
             using (CancellationTokenSource limit = CancellationTokenSource.CreateLinkedTokenSource(cancellation))
-            using (GitHubReleaseClient client = Handler == null ? new GitHubReleaseClient() : new GitHubReleaseClient(Handler, false))
+            using (GitHubReleaseClient client = GitHubReleaseClient.Create(Handler))
             {
                 limit.CancelAfter(timeout);
                 try

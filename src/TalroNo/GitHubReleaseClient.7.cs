@@ -45,7 +45,8 @@ namespace TalroNo
 
         /// <summary>
         /// Removes an uploaded asset that never became the index. It does nothing if the release is
-        /// missing or replaced, or if the asset's id and name no longer both match. More than one
+        /// missing or replaced, or if the asset's id and name no longer both match; when the upload
+        /// failed and no asset came back, the unique pending name alone identifies it. More than one
         /// match throws.
         /// </summary>
         async Task CleanupPendingReleaseIndexAsync(RepositoryRef repository, GitHubRelease release,

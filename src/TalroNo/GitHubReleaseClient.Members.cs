@@ -47,6 +47,12 @@ namespace TalroNo
             _http = new System.Net.Http.HttpClient(handler, disposeHandler) { Timeout = TimeSpan.FromMinutes(30) };
         }
 
+        /// <summary>The real connection for null; a check's own handler is left to the check.</summary>
+        internal static GitHubReleaseClient Create(HttpMessageHandler handler)
+        {
+            return handler == null ? new GitHubReleaseClient() : new GitHubReleaseClient(handler, false);
+        }
+
         public void Dispose()
         {
             _http.Dispose();

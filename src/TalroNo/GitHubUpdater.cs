@@ -36,8 +36,7 @@ namespace TalroNo
             using (GitHubReleaseClient client = service.Clients())
             {
                 ReleaseSnapshot snapshot = await service.ReadReleaseAsync(client, config, token).ConfigureAwait(false);
-                bool pending = fullCheck || service.Compare(snapshot.Manifest, token, false, false).Count > 0 ||
-                    service.FindObsoleteFiles(snapshot.Manifest).Count > 0;
+                bool pending = fullCheck || service.HasPendingChanges(snapshot.Manifest, token);
                 return new UpdatePasswordChallenge { RequiresPassword = pending, Version = snapshot.Manifest.Version };
             }
         }

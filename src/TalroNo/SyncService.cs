@@ -105,8 +105,7 @@ namespace TalroNo
         internal async Task<UpdateManifest> ReadPublishedAsync(GitHubReleaseClient client, GitHubRelease release, string token, CancellationToken cancellation)
         {
             // The same choice as the players' updater: the newest manifest asset by name.
-            GitHubAsset asset = release.assets.Where(a => AppPaths.IsManifestAssetName(a.name))
-                .OrderByDescending(a => a.name, StringComparer.Ordinal).FirstOrDefault();
+            GitHubAsset asset = UpdateService.FindManifestAsset(release);
             if (asset == null) return null;
             byte[] bytes = await client.DownloadAssetBytesAsync(asset, token, cancellation).ConfigureAwait(false);
             UpdateManifest manifest = JsonStore.Deserialize<UpdateManifest>(Encoding.UTF8.GetString(bytes));
@@ -116,7 +115,7 @@ namespace TalroNo
 
         internal GitHubReleaseClient CreateClient()
         {
-            return Handler == null ? new GitHubReleaseClient() : new GitHubReleaseClient(Handler, false);
+            return GitHubReleaseClient.Create(Handler);
         }
 
         async Task<SyncResult> PublishAsync(UpdaterConfig config, string token, IEnumerable<string> selected, bool changedOnly, CancellationToken cancellation, Func<int, List<string>, Task<bool>> review)

@@ -29,8 +29,8 @@ namespace TalroNo
             TaskCompletionSource<IDisposable> waiter;
             lock (Gate)
             {
-                // Earlier waiters are served first; a free slot left after that is taken at once.
-                Pump();
+                // Every change that frees a slot pumps the queue, so a free slot here means nobody
+                // waits before this caller and it is taken at once.
                 if (active < limit)
                 {
                     active++;

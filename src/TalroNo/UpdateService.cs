@@ -73,8 +73,7 @@ namespace TalroNo
             GitHubRelease release = await client.GetReleaseAsync(RepositoryRef.Parse(config.Repository), config.ReleaseTag, null, token).ConfigureAwait(false);
             if (release == null)
                 throw new InvalidDataException(Brinevan.Locale.T("Release обновления не найден: ") + config.ReleaseTag);
-            GitHubAsset asset = release.assets.Where(a => AppPaths.IsManifestAssetName(a.name))
-                .OrderByDescending(a => a.name, StringComparer.Ordinal).FirstOrDefault();
+            GitHubAsset asset = FindManifestAsset(release);
             if (asset == null)
                 throw new InvalidDataException(Brinevan.Locale.T("В release нет манифеста обновления."));
             byte[] bytes = await client.DownloadAssetBytesAsync(asset, null, token).ConfigureAwait(false);
@@ -89,6 +88,13 @@ namespace TalroNo
             }
             ManifestValidator.Validate(manifest);
             return new ReleaseSnapshot { Release = release, ManifestAsset = asset, ManifestBytes = bytes, Manifest = manifest };
+        }
+
+        /// <summary>The newest manifest asset by name, or null; the publisher reads the same one.</summary>
+        internal static GitHubAsset FindManifestAsset(GitHubRelease release)
+        {
+            return release.assets.Where(a => AppPaths.IsManifestAssetName(a.name))
+                .OrderByDescending(a => a.name, StringComparer.Ordinal).FirstOrDefault();
         }
 
         internal static bool IsIni(string path)
@@ -404,10 +410,15 @@ namespace TalroNo
             using (GitHubReleaseClient client = Clients())
             {
                 ReleaseSnapshot snapshot = await ReadReleaseAsync(client, config, token).ConfigureAwait(false);
-                return await Task.Run(() => Compare(snapshot.Manifest, token, false, false).Count > 0 ||
-                    FindObsoleteFiles(snapshot.Manifest).Count > 0
+                return await Task.Run(() => HasPendingChanges(snapshot.Manifest, token)
                     ? UpdateAvailability.Outdated : UpdateAvailability.Current, token).ConfigureAwait(false);
             }
+        }
+
+        /// <summary>Whether the manifest has files to install or delete, judged by sizes and the installed manifest only.</summary>
+        internal bool HasPendingChanges(UpdateManifest manifest, CancellationToken token)
+        {
+            return Compare(manifest, token, false, false).Count > 0 || FindObsoleteFiles(manifest).Count > 0;
         }
 
         /// <summary>
