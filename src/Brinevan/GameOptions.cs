@@ -46,6 +46,7 @@ namespace Brinevan
             if (!Directory.Exists(source)) throw new DirectoryNotFoundException(Locale.T("Файлы для выбранного режима не найдены. Нажмите «Починить клиент».") + "\n" + source);
             var backup = Path.Combine(system, BackupFolder);
             Directory.CreateDirectory(backup);
+            var added = new HashSet<string>(Added(backup), StringComparer.OrdinalIgnoreCase);
             foreach (var file in Directory.GetFiles(source))
             {
                 var name = Path.GetFileName(file);
@@ -54,7 +55,7 @@ namespace Brinevan
                 // The backup is written before the file changes; a file that did not exist is
                 // listed so Restore deletes it.
                 if (File.Exists(target)) { if (!File.Exists(saved)) File.Copy(target, saved); }
-                else if (!Added(backup).Contains(name, StringComparer.OrdinalIgnoreCase)) File.AppendAllText(Path.Combine(backup, AddedList), name + "\n", Encoding.UTF8);
+                else if (added.Add(name)) File.AppendAllText(Path.Combine(backup, AddedList), name + "\n", Encoding.UTF8);
                 File.Copy(file, target, true);
             }
         }
@@ -142,14 +143,7 @@ namespace Brinevan
             var probe = Task.Run(() => RendererSupport.Detect(system));
             var finished = probe.Wait((int)TimeSpan.FromSeconds(15).TotalMilliseconds, token);
             var support = finished ? probe.Result : new RendererSupport(false);
-            try
-            {
-                var log = Path.Combine(storageFolder, "logs", "renderer-probe.log");
-                Directory.CreateDirectory(Path.GetDirectoryName(log));
-                File.AppendAllText(log, DateTime.UtcNow.ToString("o") + " vulkan=" + support.Vulkan + (finished ? "" : " timeout") + Environment.NewLine);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            AutoLogin.AppendLog(Path.Combine(storageFolder, "logs", "renderer-probe.log"), "vulkan=" + support.Vulkan + (finished ? "" : " timeout"));
             return support;
         }
     }

@@ -245,8 +245,6 @@ namespace Brinevan {
                         ClientProfile = client, InstallRoot = storage.Folder, CheckOnly = false,
                         CacheRoot = System.IO.Path.Combine(client.StoragePath(storage.Folder), ".updatecache"), WorkerMode = false,
                         Integrity = new UpdatePlanSigner(), ExpectedPublicKey = UpdatePlanSigner.ProductionPublicKey }, UpdaterLog, SetStatus, http, cancelCurrent.Token);
-                    // The client is now current, so a launch waiting on this update may go on.
-                    plan = new UpdatePlan();
                     // An outdated result installs a launcher update. It runs with
                     // CancellationToken.None, so cancelling the current operation does not stop
                     // it.
@@ -283,7 +281,7 @@ namespace Brinevan {
                     play = accounts.FirstOrDefault(a => a.Id == settings.SelectedAccount);
                     if (play == null) { ShowPlayBlocked(Locale.T("Выберите сохранённый аккаунт")); return; }
                     selectedLogin = play.Login;
-                    currentLogin = new Storage(storage.Folder).LoadSettings().SelectedAccount;
+                    currentLogin = storage.LoadSettings().SelectedAccount;
                 }
                 // This guard stops a second launch while an update or login is running.
                 if (busy || loginCancellation != null) return;

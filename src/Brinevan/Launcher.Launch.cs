@@ -17,22 +17,9 @@ namespace Brinevan
         IntPtr loginWindowHandle;
         PendingLaunchOutcome pendingLaunchOutcome;
         bool detailsOpen;
-        CancellationTokenSource cancelCurrentSource;
-
-        /// <summary>Cancelled when the window closes, so gateway waits and downloads stop with it.</summary>
-        CancellationTokenSource cancelCurrent
-        {
-            get
-            {
-                if (cancelCurrentSource == null)
-                {
-                    var source = new CancellationTokenSource();
-                    cancelCurrentSource = source;
-                    Window.Closed += delegate { source.Cancel(); };
-                }
-                return cancelCurrentSource;
-            }
-        }
+        // Cancelled when the window closes (see the constructor), so gateway waits and downloads
+        // stop with it.
+        readonly CancellationTokenSource cancelCurrent = new CancellationTokenSource();
 
         Task<GatewayProof> PostJson(string url, GatewayProofRequest body, string token)
         {
@@ -111,10 +98,13 @@ namespace Brinevan
             SetDownloadProgressActive(value);
         }
 
-        /// <summary>Play is offered only when no update, launch, client switch or self-install runs.</summary>
+        /// <summary>No update, launch, client switch or self-install runs.</summary>
+        bool Idle { get { return !busy && loginCancellation == null && !switchingClient && !selfInstalling; } }
+
+        /// <summary>Play is offered only when idle.</summary>
         void UpdatePlayReadiness()
         {
-            Find<Button>("Play").IsEnabled = !busy && loginCancellation == null && !switchingClient && !selfInstalling;
+            Find<Button>("Play").IsEnabled = Idle;
         }
 
         /// <summary>

@@ -83,6 +83,9 @@ namespace Brinevan
             if (!vaultAvailable)
                 Window.Loaded += delegate { Notice(Locale.T("Хранилище аккаунтов не удалось расшифровать. Исходный accounts.dat сохранён без изменений. Откройте лаунчер под той учётной записью Windows, где аккаунты были сохранены.")); };
             QueueProfileChecks();
+            // Registered last, so the other Closed handlers (closed = true among them) run before
+            // running work is cancelled.
+            Window.Closed += delegate { cancelCurrent.Cancel(); };
         }
 
         /// <summary>The application with the launcher styles; made when no application runs yet.</summary>
@@ -189,7 +192,7 @@ namespace Brinevan
             UpdateSupportBadge();
             if (Find<DockPanel>("Details").Visibility == Visibility.Visible) ShowDetails();
             // Running work keeps the status and button texts it set.
-            if (busy || loginCancellation != null || selfInstalling || switchingClient) return;
+            if (!Idle) return;
             SetBusy(false);
             UpdateSettingsStatus();
         }
@@ -254,11 +257,10 @@ namespace Brinevan
             save.Click += handlers.Save;
             body.Children.Add(save);
             // Launch options and the full check start work, so they wait while other work runs.
-            var idle = !busy && loginCancellation == null && !switchingClient && !selfInstalling;
-            var launch = new Button { Content = Locale.T("Параметры запуска…"), Margin = new Thickness(0, 10, 0, 0), IsEnabled = idle };
+            var launch = new Button { Content = Locale.T("Параметры запуска…"), Margin = new Thickness(0, 10, 0, 0), IsEnabled = Idle };
             launch.Click += handlers.ChooseLaunch;
             body.Children.Add(launch);
-            var repair = new Button { Content = Locale.T("Проверить и восстановить клиент"), Margin = new Thickness(0, 10, 0, 0), IsEnabled = idle };
+            var repair = new Button { Content = Locale.T("Проверить и восстановить клиент"), Margin = new Thickness(0, 10, 0, 0), IsEnabled = Idle };
             repair.Click += handlers.ForceUpdate;
             body.Children.Add(repair);
             dialog.ShowDialog();

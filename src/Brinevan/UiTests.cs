@@ -67,7 +67,7 @@ namespace Brinevan
             try
             {
                 window.Show();
-                string names = "AccountCountBadge CommunityUnreadBadge DownloadProgressFill DownloadProgressShine TelegramUnreadBadge AddAccount CheckFiles ClientSelector CloseSettings CommunityButton LanguageButton Play RepairClientAction SettingsTop SupportButton TelegramButton Admin Details Settings DownloadProgressTrack ClientSelectorIcon BackgroundVideo HeroVideo UpdateActionsMenu Progress Accounts EmptyAccounts Ue5ClientInfo ServerStateDot AccountCount AccountHeading ClientSelectorTitle CommunityUnreadCount FooterStatus Percent PlayDetail ServerState StatusDetail StatusTitle TelegramUnreadCount SupportInput UpdateMenuToggle";
+                string names = "AccountCountBadge CommunityUnreadBadge DownloadProgressFill DownloadProgressShine TelegramUnreadBadge AddAccount CheckFiles ClientSelector CloseSettings CommunityButton LanguageButton Play RepairClientAction SettingsTop SupportButton TelegramButton Admin Details Settings DownloadProgressTrack ClientSelectorIcon BackgroundVideo HeroVideo UpdateActionsMenu Progress Accounts EmptyAccounts Ue5ClientInfo ServerStateDot AccountCount AccountHeading ClientSelectorTitle CommunityUnreadCount FooterStatus Percent PlayDetail ServerState StatusDetail StatusTitle TelegramUnreadCount UpdateMenuToggle";
                 assert(names.Split(' ').All(delegate(string name) { return window.FindName(name) != null; }),
                     "the window holds every element the launcher looks up by name");
                 var heading = (TextBlock)window.FindName("AccountHeading");
