@@ -120,7 +120,6 @@ namespace Brinevan
             Find<Button>("OpenSettingsDialog").Click += delegate { ShowSettings(); };
             Find<Button>("ShowDetails").Click += delegate { ShowDetails(); };
             Find<Button>("CloseSettings").Click += delegate { ShowPanel(null); };
-            Find<Button>("OpenAdminPanel").Click += delegate { OpenAdmin(); };
             Find<Button>("LanguageButton").Click += delegate { ToggleLanguage(); };
             Find<Button>("ClientSelector").Click += delegate { ShowClientSelector(); };
             Find<Button>("AddAccount").Click += delegate { EditAccount(null); };

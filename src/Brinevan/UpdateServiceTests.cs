@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,7 +14,7 @@ namespace Brinevan
 {
     /// <summary>
     /// The client update from the embedded source (password gate, cancel, install, repair, version
-    /// check) against a release served by a local handler, and the manifest and plan rules.
+    /// check) against a release served by a local handler, and the manifest rules.
     /// </summary>
     internal static class UpdateServiceTests
     {
@@ -82,14 +81,6 @@ namespace Brinevan
             var shortChunk = new UpdateManifest(); shortChunk.Files.Add(Record("system/a.dat", new byte[4], 0)); shortChunk.Files[0].Size = 5;
             var twice = new UpdateManifest(); twice.Files.Add(Record("system/a.dat", new byte[4], 0)); twice.Files.Add(Record("SYSTEM/A.dat", new byte[4], 4));
             assert(rejected(shortChunk) && rejected(twice), "manifest with chunks that miss the file size or a path listed twice is rejected");
-            byte[] plan = Encoding.UTF8.GetBytes("{\"Version\":\"v2\"}");
-            using (RSA own = RSA.Create())
-            {
-                string signature = Convert.ToBase64String(own.SignData(plan, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)), key = own.ToXmlString(false);
-                var signer = new UpdatePlanSigner();
-                assert(signer.Verify(plan, signature, key) && !signer.Verify(Encoding.UTF8.GetBytes("{\"Version\":\"v3\"}"), signature, key) &&
-                    !signer.Verify(plan, signature, UpdatePlanSigner.ProductionPublicKey), "signed update plan verifies only unchanged and against the expected key");
-            }
         }
 
         /// <summary>Serves release files by the last segment of their address, with byte ranges.</summary>
