@@ -238,6 +238,7 @@ namespace Brinevan {
             // the window has closed. The finally block clears busy even after the early return.
             try {
                 var http = Http(); var cache = new ManifestCache(storage).Load();
+                RestoreClosedGame();
                 if (IsGitHubSource) {
                     var updater = new TalroNo.UpdateService();
                     var client = ClientProfiles.Active;
@@ -253,8 +254,8 @@ namespace Brinevan {
                     return;
                 }
                 plan = await new ManifestClient(http).LoadAndPlan(settings.ManifestSource, settings.ManifestToken, storage.Folder, cache, fullCheck, cancelCurrent.Token, SetStatus);
-                // The cached revision is saved only after a full plan was built.
-                cache.Revision = plan.Manifest.Revision; storage.SaveManifest(cache);
+                // The cached revision is saved only once nothing is pending, so a pending file of the same size is hashed again.
+                if (plan.Pending.Count == 0) { cache.Revision = plan.Manifest.Revision; storage.SaveManifest(cache); }
                 if (plan.Pending.Count > 0) SetStatus(Locale.T("Доступны обновления"), Locale.T("Готово обновить файлов: ") + plan.Pending.Count, 0);
                 else SetStatus(Locale.T("Клиент актуален"), Locale.T("Игру можно запускать"), 100);
             } catch (Exception e) { SetStatus(Locale.T("Не удалось проверить обновления"), e.Message, 0); Window.Dispatcher.BeginInvoke(new Action(delegate { if (!closed) OpenSettings(); })); }

@@ -34,8 +34,8 @@ async Task ChooseLaunchOptions(){
 if(!busy&&loginCancellation==null){StopVersionCheck();loginCancellation=new CancellationTokenSource();SetLaunchBusy(true);try{var system=Path.GetDirectoryName(AutoLogin.SelectExecutable(clientFolder,settings.Executable));SetStatus(Locale.T("Проверка видеокарты"),Locale.T("Проверяем доступность Vulkan"),0);var support=await Task.Run(()=>RendererProbe.Check(system,storage.Folder,loginCancellation.Token));loginCancellation.Token.ThrowIfCancellationRequested();ShowLaunchOptions(support);}catch(OperationCanceledException){}catch(Exception error){Notice(error.Message);}finally{loginCancellation.Dispose();loginCancellation=null;SetLaunchBusy(false);UpdateSettingsStatus();if(closeRequested)Window.Close();}}
 }
 async void UpdateClicked(){
-// A click while busy cancels the running update instead of starting another.
-if(busy)cancellation.Cancel();else await StartUpdate(false);
+// A click while busy cancels the running update or login instead of starting another; Play's update has nothing to cancel.
+if(busy)(cancellation??loginCancellation)?.Cancel();else await StartUpdate(false);
 }
 async void PlayClicked(){
 // For the embedded GitHub source Play only finishes a login prepared earlier, and nothing prepares

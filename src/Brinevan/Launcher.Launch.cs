@@ -88,6 +88,18 @@ namespace Brinevan
             GameOptions.Restore(Path.GetDirectoryName(AutoLogin.SelectExecutable(clientFolder, settings.Executable)));
         }
 
+        /// <summary>
+        /// Takes the launch options' overlay off, so updates and version checks judge the published
+        /// files; false while the game runs from this client, when the overlay stays.
+        /// </summary>
+        bool RestoreClosedGame()
+        {
+            try { Updater.EnsureGameClosed(clientFolder); }
+            catch (GameRunningException) { return false; }
+            RestoreGameBackups();
+            return true;
+        }
+
         /// <summary>While a launch or its probe runs, everything that could start other work is off.</summary>
         void SetLaunchBusy(bool value)
         {

@@ -169,7 +169,8 @@ namespace Brinevan
 
         private void StartVersionMonitoring()
         {
-            VersionCheck = token => new TalroNo.UpdateService().CheckAsync(GitHubConfig(), token);
+            // While the game runs its launch overlay stays, so the check keeps the last verdict.
+            VersionCheck = token => RestoreClosedGame() ? new TalroNo.UpdateService().CheckAsync(GitHubConfig(), token) : Task.FromResult(availability);
             Window.Loaded += async (s, e) => await RefreshVersionAsync();
             Window.Closed += (s, e) =>
             {

@@ -38,6 +38,10 @@ namespace Brinevan
             approve = true; SyncResult deleting = sync.SyncAsync(config, "token", CancellationToken.None, review).GetAwaiter().GetResult(); manifest = github.Manifest();
             assert(deleting.DeletedFiles == 1 && manifest.DeletedFiles.SequenceEqual(new[] { "system/a.bin" }) && manifest.Files.Single().Path == "system/b.ini" &&
                 github.Release.assets.Count(a => AppPaths.IsManifestAssetName(a.name)) == 1, "approved deletion replaces the manifest and keeps the INI default");
+            File.WriteAllText(Path.Combine(client, "system", "c.bin"), "payload c");
+            PublicationResult chosen = new UpdatePublisher(config.Repository, config.ReleaseTag, config.ExcludedExtensions, config.ExcludedDirectories, (d, t, f) => { }, (t, s) => { }, "token") { Handler = github }
+                .PublishAsync(client, false, new[] { ProductManifestPolicy.L2LauncherName, "system/c.bin" }, false, CancellationToken.None).GetAwaiter().GetResult();
+            assert(chosen.Count == 1 && github.Manifest().Files.Any(f => f.Path == "system/c.bin"), "selected files publish what the folder holds and leave out the names it lacks");
             UpdaterRelease self = UpdaterRelease.FromFile(SelfUpdateInstall.Executable);
             new UpdaterPublisher(UpdaterRepository.BaseUrl(), "token", UpdaterPublisher.DefaultTimeout) { Handler = github = new FakeRelease() }.PublishAsync(config, SelfUpdateInstall.Executable, CancellationToken.None).GetAwaiter().GetResult();
             assert(github.Has(self.Asset) && JsonStore.Deserialize<UpdaterRelease>(Encoding.UTF8.GetString(github.Bytes(self.ManifestName))).Sha256 == self.Sha256, "updater publication uploads the EXE and its description");

@@ -36,6 +36,8 @@ namespace Brinevan
         readonly Action<long, long, string> progress;
         readonly Action<string, string> log;
         readonly string token;
+        /// <summary>Checks reach the release through their own handler.</summary>
+        internal HttpMessageHandler Handler;
 
         internal UpdatePublisher(string repository, string tag, string excludedExtensions, string excludedDirectories,
             Action<long, long, string> progress, Action<string, string> log, string token)
@@ -48,7 +50,7 @@ namespace Brinevan
 
         SyncService Sync(string folder)
         {
-            return new SyncService(text => log(text, "info"), folder) { Progress = progress };
+            return new SyncService(text => log(text, "info"), folder) { Progress = progress, Handler = Handler };
         }
 
         /// <summary>
@@ -96,7 +98,8 @@ namespace Brinevan
                 log(Locale.T("Публикуем апдейтер…"), "info");
                 await new UpdaterPublisher(UpdaterRepository.BaseUrl(), token, UpdaterPublisher.DefaultTimeout).PublishAsync(publish, SelfUpdateInstall.Executable, cancellation).ConfigureAwait(false);
             }
-            string[] files = specificFiles.Except(updaters).Select(name => Path.Combine(folder, name)).ToArray();
+            // The fixed selection names files a client folder may not hold; those are left out.
+            string[] files = specificFiles.Except(updaters).Select(name => Path.Combine(folder, name)).Where(File.Exists).ToArray();
             int sent = updaters.Length > 0 ? 1 : 0;
             if (files.Length == 0) return new PublicationResult { Count = sent };
             // A selection never deletes anything for players.

@@ -27,6 +27,19 @@ namespace Brinevan
             try { Flow(AppPaths.ClientRoot, assert); }
             finally { AppPaths.ClientRoot = oldRoot; }
             Rules(assert);
+            ManifestToken(Path.Combine(folder, "manifest-token"), assert);
+        }
+
+        static void ManifestToken(string client, Action<bool, string> assert)
+        {
+            byte[] data = Encoding.UTF8.GetBytes("mirrored file");
+            var manifest = new Manifest { version = "r1", files = new List<ManifestFile> {
+                new ManifestFile { path = "system/a.dat", size = data.Length, sha256 = HashUtil.ComputeSha256(data), url = "https://mirror.fixture/a.dat" },
+                new ManifestFile { path = "system/b.dat", size = data.Length, sha256 = HashUtil.ComputeSha256(data) } } };
+            var feed = new Feed(); feed.Files["m.json"] = Encoding.UTF8.GetBytes(Storage.Json().Serialize(manifest)); feed.Files["a.dat"] = feed.Files["b.dat"] = data;
+            using (var updater = new Updater(client, "https://updates.fixture/m.json", p => { }, new System.Net.Http.HttpClient(feed), "secret"))
+                updater.Apply(updater.Check(CancellationToken.None).GetAwaiter().GetResult(), CancellationToken.None).GetAwaiter().GetResult();
+            assert(feed.Log.SequenceEqual(new[] { "updates.fixture Bearer secret", "mirror.fixture ", "updates.fixture Bearer secret" }), "the manifest token goes to the manifest's host only");
         }
 
         static void Flow(string client, Action<bool, string> assert)
@@ -87,9 +100,11 @@ namespace Brinevan
         sealed class Feed : HttpMessageHandler
         {
             internal readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+            internal readonly List<string> Log = new List<string>();
 
             protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
             {
+                Log.Add(request.RequestUri.Host + " " + request.Headers.Authorization);
                 byte[] body = Files[request.RequestUri.Segments.Last()];
                 RangeItemHeaderValue range = request.Headers.Range == null ? null : request.Headers.Range.Ranges.First();
                 if (range == null) return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) });
