@@ -75,12 +75,12 @@ namespace Brinevan
             UpdateService.UpdateFailureDetails details = UpdateService.FailureDetails(error);
             if (details == null) return;
             Find<TextBlock>("DetailsText").Text = Locale.T("Файл: ") + details.Path + "\n" + details.Text;
-            Find<DockPanel>("Details").Visibility = Visibility.Visible;
+            ShowPanel("Details");
         }
 
         void HideUpdaterFileDetails()
         {
-            Find<DockPanel>("Details").Visibility = Visibility.Collapsed;
+            if (Find<DockPanel>("Details").Visibility == Visibility.Visible) ShowPanel(null);
         }
     }
 }
