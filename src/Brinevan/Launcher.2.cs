@@ -377,8 +377,12 @@ namespace Brinevan {
                 };
                 if (launched.Outcome == LoginOutcome.Cancelled) {
                     await ((launched.Waiting as System.Threading.Tasks.Task) ?? launched.Waiting.AsTask());
-                    var garenaExited = System.Diagnostics.Process.GetProcessesByName(ClientProfile.GarenaExecutableName).Length == 0;
-                    var lineageExited = System.Diagnostics.Process.GetProcessesByName(ClientProfile.LineageExecutableName).Length == 0;
+                    var running = System.Diagnostics.Process.GetProcessesByName(ClientProfile.GarenaExecutableName);
+                    var garenaExited = running.Length == 0;
+                    foreach (var p in running) { p.Dispose(); }
+                    running = System.Diagnostics.Process.GetProcessesByName(ClientProfile.LineageExecutableName);
+                    var lineageExited = running.Length == 0;
+                    foreach (var p in running) { p.Dispose(); }
                     var snapshotAfterExit = activeClient.IsUe5 ? null : await FetchWorldSnapshot(socksPort, gatewayToken, cancelCurrent.Token);
                     // A cancel counts as clean only when both game processes are gone and the
                     // snapshot guard accepts that no world appeared. Otherwise the user is told

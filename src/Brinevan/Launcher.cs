@@ -460,10 +460,12 @@ namespace Brinevan {
                 // becomes the client and publication folder and is checked again. Declining the
                 // picker ends with FileNotFoundException.
                 while (true) {
-                    if (!Directory.Exists(clientFolder))
-                        throw new System.IO.DirectoryNotFoundException(Locale.T("Папка не найдена:\n") + clientFolder);
-                    var exe = Path.Combine(clientFolder, ClientProfiles.Active.Executable);
-                    if (File.Exists(exe)) return clientFolder;
+                    // A UE5 client is published from the folder chosen in this dialog.
+                    var root = sourceDirectory != null ? ownerFolder : clientFolder;
+                    if (!Directory.Exists(root))
+                        throw new System.IO.DirectoryNotFoundException(Locale.T("Папка не найдена:\n") + root);
+                    var exe = Path.Combine(root, ClientProfiles.Active.Executable);
+                    if (File.Exists(exe)) return root;
                     if (choose) {
                         var folder = ChooseFolder(Locale.T("Выберите папку клиента UE5"));
                         if (folder != null) {
