@@ -11,7 +11,7 @@ namespace Brinevan
     public sealed partial class Launcher
     {
         /// <summary>
-        /// The selected-files and updater handlers of ShowConfigurationWindow (Launcher.6). The
+        /// The selected-files and updater handlers of ShowConfigurationWindow (Launcher.Handlers). The
         /// window fills these fields with its own controls and delegates when it adds the buttons.
         /// </summary>
         sealed partial class PublisherDialog

@@ -12,7 +12,7 @@ namespace Brinevan
     public sealed partial class Launcher
     {
         /// <summary>
-        /// The state and helpers that the server publication handlers (PublishSite.studio) act on.
+        /// The state and helpers that the server publication handlers (Launcher.ServerHandlers) act on.
         /// The admin panel (ShowGitHubAdmin) does the server publication, so nothing builds this window.
         /// </summary>
 #pragma warning disable CS0649
