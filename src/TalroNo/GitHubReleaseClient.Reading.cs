@@ -8,7 +8,7 @@ namespace TalroNo
 {
     internal sealed partial class GitHubReleaseClient : IDisposable
     {
-        public async System.Threading.Tasks.Task<GitHubRelease> TryGetReleaseAsync(RepositoryRef repository, string tag, System.Threading.CancellationToken token = default(System.Threading.CancellationToken))
+        public async Task<GitHubRelease> TryGetReleaseAsync(RepositoryRef repository, string tag, CancellationToken token = default(CancellationToken))
         {
             token.ThrowIfCancellationRequested();
             string cacheKey = repository.FullName + "/" + tag;
@@ -67,7 +67,7 @@ namespace TalroNo
             }
         }
 
-        private async System.Threading.Tasks.Task<GitHubRelease> ReadPublicIndexAsync(RepositoryRef repository, string tag, System.Threading.CancellationToken token)
+        private async Task<GitHubRelease> ReadPublicIndexAsync(RepositoryRef repository, string tag, CancellationToken token)
         {
             Exception lastError = null;
             string[] indexNames = new[] { ReleaseIndexName, ReleaseIndexPreviousName };
@@ -103,14 +103,14 @@ namespace TalroNo
             return null;
         }
 
-        private static async System.Threading.Tasks.Task<string> ReadBodyAsync(HttpResponseMessage response)
+        private static async Task<string> ReadBodyAsync(HttpResponseMessage response)
         {
             return response.Content != null
                 ? await response.Content.ReadAsStringAsync().ConfigureAwait(false)
                 : string.Empty;
         }
 
-        private static async System.Threading.Tasks.Task CopyExactAsync(Stream input, Stream output, long bytesToCopy, Action<long, long> progress, System.Threading.CancellationToken cancellationToken, bool network)
+        private static async Task CopyExactAsync(Stream input, Stream output, long bytesToCopy, Action<long, long> progress, CancellationToken cancellationToken, bool network)
         {
             byte[] buffer = new byte[1048576];
             long copied = 0;
@@ -141,7 +141,7 @@ namespace TalroNo
             }
         }
 
-        private static async System.Threading.Tasks.Task<int> ReadNetworkAsync(Stream input, byte[] buffer, int count, System.Threading.CancellationToken cancellationToken)
+        private static async Task<int> ReadNetworkAsync(Stream input, byte[] buffer, int count, CancellationToken cancellationToken)
         {
             using (CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
             {
