@@ -28,14 +28,13 @@ namespace TalroNo
                 if (response.StatusCode == HttpStatusCode.NotFound) return null;
                 if (!response.IsSuccessStatusCode)
                 {
-                    HttpResponseMessage errorResponse = response;
                     string body = await ReadBodyAsync(response).ConfigureAwait(false);
-                    EnsureSuccess(errorResponse, body);
+                    EnsureSuccess(response, body);
                 }
                 // The Content-Length check rejects early, but the header may be missing, so the
                 // read loop checks again.
                 if (response.Content.Headers.ContentLength.HasValue &&
-                    response.Content.Headers.ContentLength.Value > 4194304L)
+                    response.Content.Headers.ContentLength.Value > MaximumIndexBytes)
                     throw InvalidIndex();
                 using (Stream stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 using (MemoryStream ms = new MemoryStream())
@@ -46,7 +45,7 @@ namespace TalroNo
                         // This check runs before each write, so the buffer never exceeds 4194304
                         // bytes (4 MiB). With 4194300 buffered and r = 16, the total 4194316 is
                         // rejected.
-                        if (ms.Length + r > 4194304L) throw InvalidIndex();
+                        if (ms.Length + r > MaximumIndexBytes) throw InvalidIndex();
                         ms.Write(buf, 0, r);
                     }
                     PublicReleaseIndex index;
@@ -118,9 +117,8 @@ namespace TalroNo
                 // left behind by earlier failed runs.
                 pendingName = ReleaseIndexPendingPrefix + Guid.NewGuid().ToString("N") + ".json";
                 // Сначала загружаем pending asset — при неудаче откатываем без изменения индекса.
-                GitHubAsset pendingCreated = await UploadBytesAsync(repository, current, pendingName, expected, token, cancellationToken)
+                pendingAsset = await UploadBytesAsync(repository, current, pendingName, expected, token, cancellationToken)
                     .ConfigureAwait(false);
-                pendingAsset = pendingCreated;
                 byte[] pendingBytes = await DownloadAssetBytesAsync(pendingAsset, token, cancellationToken).ConfigureAwait(false);
                 // The uploaded asset must match byte for byte before it replaces the live index.
                 if (!expected.SequenceEqual(pendingBytes)) throw InvalidIndex();
