@@ -15,7 +15,7 @@ namespace Brinevan
         {
             ReleaseMetadataTests.Run(assert);
             string client = Path.Combine(folder, "github-client");
-            // ClientRoot is shared static state. It is cleared at 131, and the transaction test
+            // ClientRoot is shared static state. It is cleared at the end, and the transaction test
             // points it at another folder.
             Directory.CreateDirectory(client); AppPaths.ClientRoot = client;
             UpdateService service = new UpdateService(null); SyncService sync = new SyncService(null, 8);
@@ -54,11 +54,11 @@ namespace Brinevan
             string retainedA = Path.Combine(client, "system", "a.bin");
             // The exclusive lock makes any open of a.bin fail, so a count of zero shows that a
             // non-repair check neither reads nor hashes unchanged files. It also shows that the
-            // INI rewritten at 49 is left alone.
+            // INI rewritten above is left alone.
             using (var locked = new FileStream(retainedA, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
                 assert(service.FindChangedFiles(manifest, CancellationToken.None, false).Count == 0, "unchanged published files are not opened or hashed");
             // Same size again, so only the repair pass (true) is expected to catch it; the normal
-            // pass at 51 returned nothing.
+            // pass above returned nothing.
             File.WriteAllText(retainedA, new string('x', (int)remote[0].Size));
             List<UpdateFileRecord> repair = service.FindChangedFiles(manifest, CancellationToken.None, true);
             assert(repair.Select(f => f.Path).SequenceEqual(new[] { "system/a.bin" }), "full repair detects same-size corruption and preserves existing INI");
@@ -75,7 +75,7 @@ namespace Brinevan
             advanced.Files[1].Sha256 = new string('e', 64); // Published INI default changed
             assert(service.FindChangedFiles(advanced, CancellationToken.None, false).Count == 1, "changed INI is not overwritten with preserve enabled");
             // Even with the flag off, full repair must leave the INI alone. The flag is restored
-            // at 66 because later calls reuse this manifest.
+            // right after because later calls reuse this manifest.
             manifest.PreserveIni = false;
             assert(!service.FindChangedFiles(manifest, CancellationToken.None, true).Any(f => UpdateService.IsIni(f.Path)), "legacy disabled INI protection still preserves personal settings during full repair");
             manifest.PreserveIni = true;
@@ -111,7 +111,7 @@ namespace Brinevan
             // system/l2.exe.
             foreach (string gameFolder in new[] { "BrinevanDev", "DrameVex" })
             {
-                string expectedFolder = Path.Combine(client, gameFolder, "l2.exe"); Directory.CreateDirectory(Path.GetDirectoryName(expectedFolder)!); File.WriteAllText(expectedFolder, "fixture");
+                string copy = Path.Combine(client, gameFolder, "l2.exe"); Directory.CreateDirectory(Path.GetDirectoryName(copy)!); File.WriteAllText(copy, "fixture");
                 assert(AutoLogin.SelectExecutable(client, gameFolder + "/L2.bin") == legacy, "legacy " + gameFolder + " setting selects system/l2.exe");
             }
             assert(AutoLogin.SelectExecutable(client, "../l2.exe") == legacy, "saved executable path cannot redirect game launch");
@@ -231,21 +231,21 @@ namespace Brinevan
                 {
                     // Schema 2 refers to ZIP entries by name with offset 0. Schema 3 uses raw .bin
                     // ranges with a byte offset and no entry. DeletedFiles and IgnoredDirectories
-                    // are set so 202 can show the policy is unchanged.
+                    // are set so the check below can show the policy is unchanged.
                     string extension = schema == 2 ? ".zip" : ".bin"; UpdateManifest remote = new UpdateManifest { SchemaVersion = schema, Source = "fixture/client-latest", PreserveIni = false, IgnoredDirectories = new List<string> { "system/private" }, DeletedFiles = new List<string> { "system/deleted.bin" } };
                     remote.Files.Add(new UpdateFileRecord { Path = "system/root.dll", Sha256 = new string('a', 64), Size = 1, Chunks = new List<UpdateChunkRecord> { new UpdateChunkRecord { Bundle = "pack-selected" + extension, Entry = schema == 2 ? "files/selected.bin" : null, Offset = 0, Size = 1 } } });
                     remote.Files.Add(new UpdateFileRecord { Path = "system/unselected.dat", Sha256 = new string('b', 64), Size = 5, Chunks = new List<UpdateChunkRecord> { new UpdateChunkRecord { Bundle = "pack-keep" + extension, Entry = schema == 2 ? "files/one.bin" : null, Offset = schema == 3 ? 37 : 0, Size = 2 }, new UpdateChunkRecord { Bundle = "pack-second" + extension, Entry = schema == 2 ? "files/two.bin" : null, Offset = schema == 3 ? 88 : 0, Size = 3 } } });
                     remote.Files.Add(new UpdateFileRecord { Path = "textures/remote-only.utx", Sha256 = new string('c', 64), Size = 9, Chunks = new List<UpdateChunkRecord> { new UpdateChunkRecord { Bundle = "pack-keep" + extension, Entry = schema == 2 ? "files/remote.bin" : null, Offset = schema == 3 ? 101 : 0, Size = 9 } } });
                     // A zero-length file has no chunks; its hash is the SHA-256 of no bytes.
                     remote.Files.Add(new UpdateFileRecord { Path = "system/remote-empty.bin", Sha256 = HashUtil.ComputeSha256(new byte[0]), Size = 0 });
-                    // The snapshot is compared at 202. sourcePacks leaves out pack-selected on
+                    // The snapshot is compared below. sourcePacks leaves out pack-selected on
                     // purpose: root.dll is selected, so its old bundle is never needed.
                     ManifestValidator.Validate(remote); string serialized = JsonStore.Serialize(remote); HashSet<string> sourcePacks = new HashSet<string>(new[] { "pack-keep" + extension, "pack-second" + extension }, StringComparer.Ordinal);
                     List<UpdateFileRecord> retained = new List<UpdateFileRecord>(); SyncService.RetainUnselectedFiles(remote, selectedPaths, sourcePacks, retained);
                     assert(retained.Count == 3 && retained.Select(f => f.Path).SequenceEqual(remote.Files.Skip(1).Select(f => f.Path)), "selected merge retains all unselected remote files, including files absent locally, for schema " + schema);
                     assert(retained.Select(f => JsonStore.Serialize(f)).SequenceEqual(remote.Files.Skip(1).Select(f => JsonStore.Serialize(f))), "selected merge preserves unselected hashes, sizes and ZIP/range chunks for schema " + schema);
                     // Packaging below appends to and changes retained, so shared file or chunk
-                    // objects would leak into remote. The check at 202 depends on these records
+                    // objects would leak into remote. The check below depends on these records
                     // being separate copies.
                     assert(!ReferenceEquals(retained[0], remote.Files[1]) && !ReferenceEquals(retained[0].Chunks, remote.Files[1].Chunks) && retained[0].Chunks.Zip(remote.Files[1].Chunks, (a, b) => !ReferenceEquals(a, b)).All(v => v), "selected merge deep-clones unselected file and chunk records for schema " + schema);
                     string bundles = Path.Combine(folder, "selected-bundles-" + schema); Directory.CreateDirectory(bundles);
@@ -319,7 +319,7 @@ namespace Brinevan
                 int replay = (int)Math.Min(64L, entry.CompressedSize); if (replay > 0) { string dir = resume.FileDirectory(record); Directory.CreateDirectory(dir); File.WriteAllBytes(Path.Combine(dir, "0.part"), client.ReadRangeAsync(asset, data, replay, CancellationToken.None).GetAwaiter().GetResult()); }
                 long resumed = 0; string prepared = resume.PrepareAsync(record, n => resumed += n, _ => { }, CancellationToken.None, null).GetAwaiter().GetResult();
                 results.Add("PASS: live ZIP entry Range download resumed after " + replay + " bytes, fetched " + resumed + "; SHA-256 " + HashUtil.ComputeSha256(prepared));
-                // A mismatch throws here, so the results file at 242 is never written.
+                // A mismatch throws here, so the results file is never written.
                 if (HashUtil.ComputeSha256(prepared) != record.Sha256) throw new InvalidDataException("Live range file hash mismatch");
                 results.Add("Read-only GitHub check; no release changes, no game client installation.");
             }
