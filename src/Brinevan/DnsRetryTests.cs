@@ -123,22 +123,22 @@ namespace Brinevan
             }))
             using (GitHubReleaseClient client = new GitHubReleaseClient(writes, false))
             {
-                bool released = false;
+                bool failed = false;
                 // POST and DELETE are sent once even on DNS failure, because replaying a write
                 // could repeat its effect on the server.
                 try { client.CreateReleaseAsync(repository, "latest", "fixture-token",
                         CancellationToken.None).GetAwaiter().GetResult(); }
-                catch (HttpRequestException) { released = true; }
-                assert(released && writes.Requests.Count == 1 &&
+                catch (HttpRequestException) { failed = true; }
+                assert(failed && writes.Requests.Count == 1 &&
                     writes.Requests[0].Method == HttpMethod.Post,
                     "DNS failures do not replay release creation writes");
                 // Clearing here keeps the delete assertion from counting the earlier POST.
                 writes.Requests.Clear();
-                released = false;
+                failed = false;
                 try { client.DeleteAssetAsync(repository, 7L, "fixture-token",
                         CancellationToken.None).GetAwaiter().GetResult(); }
-                catch (HttpRequestException) { released = true; }
-                assert(released && writes.Requests.Count == 1 &&
+                catch (HttpRequestException) { failed = true; }
+                assert(failed && writes.Requests.Count == 1 &&
                     writes.Requests[0].Method == HttpMethod.Delete,
                     "DNS failures do not replay asset deletion writes");
             }

@@ -192,8 +192,8 @@ namespace Brinevan
                 "atomic account edit");
             storage.SaveAccounts(new List<Account>());
             assert(storage.LoadAccounts().Count == 0, "account removal");
-            Settings recovered = new Settings { UpdateIncomplete = true };
-            storage.SaveSettings(recovered);
+            Settings interrupted = new Settings { UpdateIncomplete = true };
+            storage.SaveSettings(interrupted);
             assert(storage.LoadSettings().UpdateIncomplete, "interrupted update state persists");
             CheckSettingsRecovery(folder, assert);
             CheckEmbeddedSource(folder, assert);
