@@ -113,7 +113,7 @@ namespace TalroNo {
           BusyDownloadException busy = error as BusyDownloadException;
           // Backoff is 1s after the first failure and 2s after the second. A larger Retry-After
           // wins, and a negative one from a past date loses to the backoff.
-          delay = TimeSpan.FromSeconds(Math.Max((double)(1 << attempt), busy == null ? 0 : busy.Delay.TotalSeconds));
+          delay = TimeSpan.FromSeconds(Math.Max(1 << attempt, busy == null ? 0 : busy.Delay.TotalSeconds));
           // The third failure is rethrown, so a range gets at most three tries. A server wait
           // above 30 seconds also ends retrying at once.
           if (attempt >= 2 || delay.TotalSeconds > 30) throw;
