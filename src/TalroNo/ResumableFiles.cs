@@ -24,7 +24,7 @@ namespace TalroNo
     private readonly string directory;
     private readonly string source;
     private readonly Action<string, bool> deleteCacheDirectory;
-    private readonly Dictionary<string, Task<RemoteZip>> indexes = new Dictionary<string, Task<RemoteZip>>((IEqualityComparer<string>) StringComparer.Ordinal);
+    private readonly Dictionary<string, Task<RemoteZip>> indexes = new Dictionary<string, Task<RemoteZip>>(StringComparer.Ordinal);
 
     internal ResumableFiles(
       GitHubReleaseClient client,
@@ -38,7 +38,7 @@ namespace TalroNo
       this.publishedIndex = publishedIndex;
       // The default deletes recursively through Directory.Delete.
       this.deleteCacheDirectory = deleteCacheDirectory ?? new Action<string, bool>(Directory.Delete);
-      this.assets = release.assets.ToDictionary<GitHubAsset, string>((Func<GitHubAsset, string>) (a => a.name), (IEqualityComparer<string>) StringComparer.Ordinal);
+      this.assets = release.assets.ToDictionary(a => a.name, StringComparer.Ordinal);
       this.directory = Brinevan.Updater.SafePath(AppPaths.RootDirectory, ".dramevex-updater/downloads");
       try
       {
@@ -56,7 +56,7 @@ namespace TalroNo
       // The cache key covers the source, the whole record and the id and size of every bundle
       // used. If any of them changes, a new directory is used, so old part files are never joined
       // into a different layout.
-      string s = this.source + "|" + JsonStore.Serialize<UpdateFileRecord>(record) + "|" + string.Join("|", record.Chunks.Select<UpdateChunkRecord, string>((Func<UpdateChunkRecord, string>) (c => this.assets[c.Bundle].id + ":" + (object) this.assets[c.Bundle].size)));
+      string s = this.source + "|" + JsonStore.Serialize(record) + "|" + string.Join("|", record.Chunks.Select(c => assets[c.Bundle].id + ":" + assets[c.Bundle].size));
       return Brinevan.Updater.SafePath(this.directory, HashUtil.ComputeSha256(Encoding.UTF8.GetBytes(s)).Substring(0, 32));
     }
 
@@ -148,11 +148,11 @@ namespace TalroNo
         {
           received(added);
           if (logicalReceived != null && length > 0L)
-            logicalReceived((double) added / (double) length * (double) chunk.Size);
+            logicalReceived((double) added / length * chunk.Size);
           // Progress maps downloaded range bytes onto the file's logical size. For example, with
           // record.Size 100, before 40, chunk.Size 20, a compressed length of 10 and done 5, the
           // result is (40 + 5 / 10 * 20) / 100 = 0.5. An empty file reports 1.0.
-          fraction(record.Size == 0L ? 1.0 : ((double) before + (length == 0L ? (double) chunk.Size : (double) done / (double) length * (double) chunk.Size)) / (double) record.Size);
+          fraction(record.Size == 0 ? 1.0 : (before + (length == 0 ? chunk.Size : (double) done / length * chunk.Size)) / record.Size);
         }, token).ConfigureAwait(false);
         pieces.Add(piece);
         completed += chunk.Size;
@@ -233,7 +233,7 @@ namespace TalroNo
         });
         parts.Add(segmentPath);
       }
-      long downloaded = existing + segments.Sum<ResumableFiles.Segment>((Func<ResumableFiles.Segment, long>) (s => s.Done));
+      long downloaded = existing + segments.Sum(s => s.Done);
       // Bytes already on disk are reported first with zero added, so the fraction does not start
       // at zero on a resumed download.
       progress(0L, downloaded);
@@ -286,7 +286,7 @@ namespace TalroNo
         };
         // At most 32 workers run, and never more than there are segments. There is always at least
         // one segment here, because existing < length.
-        Task[] workers = Enumerable.Range(0, Math.Min(32, segments.Count)).Select<int, Task>(work).ToArray<Task>();
+        Task[] workers = Enumerable.Range(0, Math.Min(32, segments.Count)).Select(work).ToArray();
         await Task.WhenAll(workers).ConfigureAwait(false);
       }
     }
@@ -331,7 +331,7 @@ namespace TalroNo
             if (!discarded)
               throw;
           }
-          else if (!(ex is FileNotFoundException || ex is DirectoryNotFoundException) || !pieces.SelectMany<DownloadedChunk, string>((Func<DownloadedChunk, IEnumerable<string>>) (piece => (IEnumerable<string>) piece.Parts)).Any<string>((Func<string, bool>) (part => !File.Exists(part))))
+          else if (!(ex is FileNotFoundException || ex is DirectoryNotFoundException) || !pieces.SelectMany(piece => piece.Parts).Any(part => !File.Exists(part)))
             throw;
           if (attempt >= 1)
             throw;
@@ -362,20 +362,20 @@ namespace TalroNo
             {
               using (JoinedParts joined = new JoinedParts(piece.Parts))
               {
-                using (Stream input = piece.Method != 8 ? (Stream) joined : (Stream) new DeflateStream((Stream) joined, CompressionMode.Decompress))
+                using (Stream input = piece.Method != 8 ? joined : (Stream) new DeflateStream(joined, CompressionMode.Decompress))
                 {
                   // Size is the logical, decompressed length, so for deflate the read stops at the
                   // entry's true end.
-                  long remaining = (long) piece.Size;
+                  long remaining = piece.Size;
                   while (remaining > 0L)
                   {
                     token.ThrowIfCancellationRequested();
-                    int read = await input.ReadAsync(buffer, 0, (int) Math.Min((long) buffer.Length, remaining), token).ConfigureAwait(false);
+                    int read = await input.ReadAsync(buffer, 0, (int) Math.Min(buffer.Length, remaining), token).ConfigureAwait(false);
                     if (read == 0)
                       throw new EndOfStreamException(record.Path);
                     sha.TransformBlock(buffer, 0, read, buffer, 0);
                     await output.WriteAsync(buffer, 0, read, token).ConfigureAwait(false);
-                    remaining -= (long) read;
+                    remaining -= read;
                   }
                   // Any byte after the expected size means the data does not match the record.
                   if (input.ReadByte() != -1)
@@ -414,7 +414,7 @@ namespace TalroNo
       }
       catch (IOException ex)
       {
-        UpdateService.LogUpdateFailure("discard-cache", s, (Exception) ex);
+        UpdateService.LogUpdateFailure("discard-cache", s, ex);
         // After installation, only the errors listed in DeferredCleanup are ignored and the
         // directory is left in place.
         if (installed && ResumableFiles.DeferredCleanup(ex))
@@ -438,7 +438,7 @@ namespace TalroNo
       }
       catch (IOException ex)
       {
-        UpdateService.LogUpdateFailure("complete-cache", this.directory, (Exception) ex);
+        UpdateService.LogUpdateFailure("complete-cache", this.directory, ex);
         if (ResumableFiles.DeferredCleanup(ex))
           return;
         throw;
