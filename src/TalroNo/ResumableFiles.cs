@@ -38,15 +38,15 @@ namespace TalroNo
       this.publishedIndex = publishedIndex;
       // The default deletes recursively through Directory.Delete.
       this.deleteCacheDirectory = deleteCacheDirectory ?? new Action<string, bool>(Directory.Delete);
-      this.assets = release.assets.ToDictionary(a => a.name, StringComparer.Ordinal);
-      this.directory = Brinevan.Updater.SafePath(AppPaths.RootDirectory, ".dramevex-updater/downloads");
+      assets = release.assets.ToDictionary(a => a.name, StringComparer.Ordinal);
+      directory = Brinevan.Updater.SafePath(AppPaths.RootDirectory, ".dramevex-updater/downloads");
       try
       {
-        Directory.CreateDirectory(this.directory);
+        Directory.CreateDirectory(directory);
       }
       catch (Exception ex)
       {
-        UpdateService.LogUpdateFailure("create-cache", this.directory, ex);
+        UpdateService.LogUpdateFailure("create-cache", directory, ex);
         throw;
       }
     }
@@ -56,8 +56,8 @@ namespace TalroNo
       // The cache key covers the source, the whole record and the id and size of every bundle
       // used. If any of them changes, a new directory is used, so old part files are never joined
       // into a different layout.
-      string s = this.source + "|" + JsonStore.Serialize(record) + "|" + string.Join("|", record.Chunks.Select(c => assets[c.Bundle].id + ":" + assets[c.Bundle].size));
-      return Brinevan.Updater.SafePath(this.directory, HashUtil.ComputeSha256(Encoding.UTF8.GetBytes(s)).Substring(0, 32));
+      string s = source + "|" + JsonStore.Serialize(record) + "|" + string.Join("|", record.Chunks.Select(c => assets[c.Bundle].id + ":" + assets[c.Bundle].size));
+      return Brinevan.Updater.SafePath(directory, HashUtil.ComputeSha256(Encoding.UTF8.GetBytes(s)).Substring(0, 32));
     }
 
     internal async Task<string> PrepareAsync(
@@ -67,8 +67,8 @@ namespace TalroNo
       CancellationToken token,
       Action<double> logicalReceived = null)
     {
-      List<DownloadedChunk> downloaded = await this.DownloadAsync(record, received, fraction, token, logicalReceived).ConfigureAwait(false);
-      return await this.AssembleAsync(record, downloaded, token, received, fraction, logicalReceived).ConfigureAwait(false);
+      List<DownloadedChunk> downloaded = await DownloadAsync(record, received, fraction, token, logicalReceived).ConfigureAwait(false);
+      return await AssembleAsync(record, downloaded, token, received, fraction, logicalReceived).ConfigureAwait(false);
     }
 
     internal async Task<List<DownloadedChunk>> DownloadAsync(
@@ -81,10 +81,10 @@ namespace TalroNo
       foreach (UpdateChunkRecord current in record.Chunks)
       {
         // Every bundle is checked before any directory is created or any byte is downloaded.
-        if (!this.assets.ContainsKey(current.Bundle))
+        if (!assets.ContainsKey(current.Bundle))
           throw new InvalidDataException(Brinevan.Locale.T("В release отсутствует пакет ") + current.Bundle);
       }
-      string directory = this.FileDirectory(record);
+      string directory = FileDirectory(record);
       try
       {
         Directory.CreateDirectory(directory);
@@ -95,12 +95,12 @@ namespace TalroNo
         throw;
       }
       List<DownloadedChunk> pieces = new List<DownloadedChunk>();
-      long completed = 0L;
+      long completed = 0;
       for (int i = 0; i < record.Chunks.Count; ++i)
       {
         token.ThrowIfCancellationRequested();
         UpdateChunkRecord chunk = record.Chunks[i];
-        GitHubAsset asset = this.assets[chunk.Bundle];
+        GitHubAsset asset = assets[chunk.Bundle];
         long offset = chunk.Offset;
         long length = chunk.Size;
         int method = 0;
@@ -108,11 +108,11 @@ namespace TalroNo
         {
           Dictionary<string, ZipLocation> entries;
           ZipLocation location;
-          if (this.publishedIndex != null && this.publishedIndex.TryGetValue(chunk.Bundle, out entries) && entries.TryGetValue(chunk.Entry, out location))
+          if (publishedIndex != null && publishedIndex.TryGetValue(chunk.Bundle, out entries) && entries.TryGetValue(chunk.Entry, out location))
           {
             // Writing the test as offset > size - length avoids the overflow that offset + length
             // could cause. Only method 0 (stored) and 8 (deflate) can be assembled.
-            if (location.Size != chunk.Size || location.Offset < 0L || location.Length < 0L || location.Offset > asset.size - location.Length || location.Method != 0 && location.Method != 8)
+            if (location.Size != chunk.Size || location.Offset < 0 || location.Length < 0 || location.Offset > asset.size - location.Length || location.Method != 0 && location.Method != 8)
               throw new InvalidDataException(Brinevan.Locale.T("Некорректный entry: ") + record.Path);
             offset = location.Offset;
             length = location.Length;
@@ -123,19 +123,19 @@ namespace TalroNo
             Task<RemoteZip> task;
             // One load task per bundle is kept for the life of this instance. Chunks from the same
             // bundle await the same result.
-            lock (this.indexes)
+            lock (indexes)
             {
-              if (!this.indexes.TryGetValue(chunk.Bundle, out task))
+              if (!indexes.TryGetValue(chunk.Bundle, out task))
               {
-                task = RemoteZip.LoadAsync(this.client, asset, token);
-                this.indexes.Add(chunk.Bundle, task);
+                task = RemoteZip.LoadAsync(client, asset, token);
+                indexes.Add(chunk.Bundle, task);
               }
             }
             RemoteZip zip = await task.ConfigureAwait(false);
             RemoteZipEntry entry;
             if (!zip.Entries.TryGetValue(chunk.Entry, out entry) || entry.Size != chunk.Size)
               throw new InvalidDataException(Brinevan.Locale.T("Некорректный entry: ") + record.Path);
-            offset = await RemoteZip.DataOffsetAsync(this.client, asset, entry, token).ConfigureAwait(false);
+            offset = await RemoteZip.DataOffsetAsync(client, asset, entry, token).ConfigureAwait(false);
             length = entry.CompressedSize;
             method = entry.Method;
           }
@@ -144,10 +144,10 @@ namespace TalroNo
         piece.Size = chunk.Size;
         piece.Method = method;
         long before = completed;
-        await this.DownloadChunkAsync(asset, offset, length, directory, i, piece.Parts, (added, done) =>
+        await DownloadChunkAsync(asset, offset, length, directory, i, piece.Parts, (added, done) =>
         {
           received(added);
-          if (logicalReceived != null && length > 0L)
+          if (logicalReceived != null && length > 0)
             logicalReceived((double) added / length * chunk.Size);
           // Progress maps downloaded range bytes onto the file's logical size. For example, with
           // record.Size 100, before 40, chunk.Size 20, a compressed length of 10 and done 5, the
@@ -158,7 +158,7 @@ namespace TalroNo
         completed += chunk.Size;
       }
       // With no chunks, nothing else reports progress, so completion is signalled here.
-      if (record.Size == 0L)
+      if (record.Size == 0)
         fraction(1.0);
       return pieces;
     }
@@ -174,12 +174,12 @@ namespace TalroNo
       CancellationToken token)
     {
       string path = Brinevan.Updater.SafePath(folder, index.ToString() + ".part");
-      long existing = File.Exists(path) ? new FileInfo(path).Length : 0L;
+      long existing = File.Exists(path) ? new FileInfo(path).Length : 0;
       // A part longer than its range cannot be resumed, so it is deleted and downloaded again.
       if (existing > length)
       {
         File.Delete(path);
-        existing = 0L;
+        existing = 0;
       }
       // Short ranges, and a single part that is already complete, are downloaded into one file. A
       // finished part is never split again.
@@ -188,7 +188,7 @@ namespace TalroNo
         long previous = existing;
         try
         {
-          await this.client.DownloadResumableRangeAsync(asset, offset, length, path, (done, total) =>
+          await client.DownloadResumableRangeAsync(asset, offset, length, path, (done, total) =>
           {
             long added = done - previous;
             previous = done;
@@ -207,10 +207,10 @@ namespace TalroNo
         parts.Add(path);
         return;
       }
-      List<ResumableFiles.Segment> segments = new List<ResumableFiles.Segment>();
+      List<Segment> segments = new List<Segment>();
       // A partial single part from an earlier run stays as the first part, and segments start
       // right after its bytes. Parts are listed in byte order, which JoinedParts relies on.
-      if (existing > 0L)
+      if (existing > 0)
         parts.Add(path);
       for (long position = existing; position < length; position += SegmentBytes)
       {
@@ -218,13 +218,13 @@ namespace TalroNo
         // The segment name holds the position and size, so a segment is resumed only when the
         // layout is the same.
         string segmentPath = Brinevan.Updater.SafePath(folder, index.ToString() + "-" + position.ToString() + "-" + size.ToString() + ".part");
-        long done = File.Exists(segmentPath) ? new FileInfo(segmentPath).Length : 0L;
+        long done = File.Exists(segmentPath) ? new FileInfo(segmentPath).Length : 0;
         if (done > size)
         {
           File.Delete(segmentPath);
-          done = 0L;
+          done = 0;
         }
-        segments.Add(new ResumableFiles.Segment()
+        segments.Add(new Segment()
         {
           Path = segmentPath,
           Offset = offset + position,
@@ -236,7 +236,7 @@ namespace TalroNo
       long downloaded = existing + segments.Sum(s => s.Done);
       // Bytes already on disk are reported first with zero added, so the fraction does not start
       // at zero on a resumed download.
-      progress(0L, downloaded);
+      progress(0, downloaded);
       object gate = new object();
       // This starts at -1 so the first Interlocked.Increment hands out segment 0.
       int next = -1;
@@ -249,10 +249,10 @@ namespace TalroNo
             int current;
             while ((current = Interlocked.Increment(ref next)) < segments.Count)
             {
-              ResumableFiles.Segment segment = segments[current];
+              Segment segment = segments[current];
               try
               {
-                await this.client.DownloadResumableRangeAsync(asset, segment.Offset, segment.Length, segment.Path, (done, total) =>
+                await client.DownloadResumableRangeAsync(asset, segment.Offset, segment.Length, segment.Path, (done, total) =>
                 {
                   // The gate keeps the shared running total, and the order of progress reports,
                   // consistent across workers.
@@ -308,7 +308,7 @@ namespace TalroNo
         token.ThrowIfCancellationRequested();
         try
         {
-          return await this.AssembleOnceAsync(record, pieces, token).ConfigureAwait(false);
+          return await AssembleOnceAsync(record, pieces, token).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -317,7 +317,7 @@ namespace TalroNo
             bool discarded = false;
             try
             {
-              this.Discard(record);
+              Discard(record);
               discarded = true;
             }
             catch (IOException)
@@ -338,7 +338,7 @@ namespace TalroNo
         }
         token.ThrowIfCancellationRequested();
         // DownloadAsync calls the progress callbacks unconditionally, so nulls become no-ops.
-        pieces = await this.DownloadAsync(record, received ?? (Action<long>) (param0 => { }), fraction ?? (Action<double>) (param0 => { }), token, logicalReceived).ConfigureAwait(false);
+        pieces = await DownloadAsync(record, received ?? (Action<long>) (param0 => { }), fraction ?? (Action<double>) (param0 => { }), token, logicalReceived).ConfigureAwait(false);
         ++attempt;
       }
     }
@@ -348,7 +348,7 @@ namespace TalroNo
       List<DownloadedChunk> pieces,
       CancellationToken token)
     {
-      string tmp = Brinevan.Updater.SafePath(this.FileDirectory(record), "file.download");
+      string tmp = Brinevan.Updater.SafePath(FileDirectory(record), "file.download");
       try
       {
         Directory.CreateDirectory(Path.GetDirectoryName(tmp));
@@ -367,7 +367,7 @@ namespace TalroNo
                   // Size is the logical, decompressed length, so for deflate the read stops at the
                   // entry's true end.
                   long remaining = piece.Size;
-                  while (remaining > 0L)
+                  while (remaining > 0)
                   {
                     token.ThrowIfCancellationRequested();
                     int read = await input.ReadAsync(buffer, 0, (int) Math.Min(buffer.Length, remaining), token).ConfigureAwait(false);
@@ -406,18 +406,18 @@ namespace TalroNo
 
     internal void Discard(UpdateFileRecord record, bool installed = false)
     {
-      string s = this.FileDirectory(record);
+      string s = FileDirectory(record);
       try
       {
         if (Directory.Exists(s))
-          this.deleteCacheDirectory(s, true);
+          deleteCacheDirectory(s, true);
       }
       catch (IOException ex)
       {
         UpdateService.LogUpdateFailure("discard-cache", s, ex);
         // After installation, only the errors listed in DeferredCleanup are ignored and the
         // directory is left in place.
-        if (installed && ResumableFiles.DeferredCleanup(ex))
+        if (installed && DeferredCleanup(ex))
           return;
         throw;
       }
@@ -433,19 +433,19 @@ namespace TalroNo
       try
       {
         Brinevan.Updater.SafePath(AppPaths.RootDirectory, ".dramevex-updater/downloads");
-        if (Directory.Exists(this.directory))
-          this.deleteCacheDirectory(this.directory, true);
+        if (Directory.Exists(directory))
+          deleteCacheDirectory(directory, true);
       }
       catch (IOException ex)
       {
-        UpdateService.LogUpdateFailure("complete-cache", this.directory, ex);
-        if (ResumableFiles.DeferredCleanup(ex))
+        UpdateService.LogUpdateFailure("complete-cache", directory, ex);
+        if (DeferredCleanup(ex))
           return;
         throw;
       }
       catch (Exception ex)
       {
-        UpdateService.LogUpdateFailure("complete-cache", this.directory, ex);
+        UpdateService.LogUpdateFailure("complete-cache", directory, ex);
         throw;
       }
     }
