@@ -56,8 +56,8 @@ namespace TalroNo
       // The cache key covers the source, the whole record and the id and size of every bundle
       // used. If any of them changes, a new directory is used, so old part files are never joined
       // into a different layout.
-      string s = source + "|" + JsonStore.Serialize(record) + "|" + string.Join("|", record.Chunks.Select(c => assets[c.Bundle].id + ":" + assets[c.Bundle].size));
-      return Brinevan.Updater.SafePath(directory, HashUtil.ComputeSha256(Encoding.UTF8.GetBytes(s)).Substring(0, 32));
+      string key = source + "|" + JsonStore.Serialize(record) + "|" + string.Join("|", record.Chunks.Select(c => assets[c.Bundle].id + ":" + assets[c.Bundle].size));
+      return Brinevan.Updater.SafePath(directory, HashUtil.ComputeSha256(Encoding.UTF8.GetBytes(key)).Substring(0, 32));
     }
 
     internal async Task<string> PrepareAsync(
@@ -338,7 +338,7 @@ namespace TalroNo
         }
         token.ThrowIfCancellationRequested();
         // DownloadAsync calls the progress callbacks unconditionally, so nulls become no-ops.
-        pieces = await DownloadAsync(record, received ?? (Action<long>) (param0 => { }), fraction ?? (Action<double>) (param0 => { }), token, logicalReceived).ConfigureAwait(false);
+        pieces = await DownloadAsync(record, received ?? (_ => { }), fraction ?? (_ => { }), token, logicalReceived).ConfigureAwait(false);
         ++attempt;
       }
     }
@@ -406,15 +406,15 @@ namespace TalroNo
 
     internal void Discard(UpdateFileRecord record, bool installed = false)
     {
-      string s = FileDirectory(record);
+      string fileDirectory = FileDirectory(record);
       try
       {
-        if (Directory.Exists(s))
-          deleteCacheDirectory(s, true);
+        if (Directory.Exists(fileDirectory))
+          deleteCacheDirectory(fileDirectory, true);
       }
       catch (IOException ex)
       {
-        UpdateService.LogUpdateFailure("discard-cache", s, ex);
+        UpdateService.LogUpdateFailure("discard-cache", fileDirectory, ex);
         // After installation, only the errors listed in DeferredCleanup are ignored and the
         // directory is left in place.
         if (installed && DeferredCleanup(ex))
@@ -423,7 +423,7 @@ namespace TalroNo
       }
       catch (Exception ex)
       {
-        UpdateService.LogUpdateFailure("discard-cache", s, ex);
+        UpdateService.LogUpdateFailure("discard-cache", fileDirectory, ex);
         throw;
       }
     }
