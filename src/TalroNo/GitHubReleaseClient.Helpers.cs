@@ -146,8 +146,7 @@ namespace TalroNo
         {
             get
             {
-                string path = System.Reflection.Assembly.GetEntryAssembly().Location;
-                return Path.GetFileName(path);
+                return Path.GetFileName(System.Reflection.Assembly.GetEntryAssembly().Location);
             }
         }
 
