@@ -341,10 +341,10 @@ namespace TalroNo
 
         public static string ResolveUnderRoot(string root, string relative)
         {
-            string name = Path.GetFullPath(root).TrimEnd('\\');
+            string fullRoot = Path.GetFullPath(root).TrimEnd('\\');
             // Only the install root gets the published-to-local mapping; any other root uses the
             // path as given.
-            if (string.Equals(name, AppPaths.RootDirectory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(fullRoot, AppPaths.RootDirectory.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 relative = AppPaths.LocalGamePath(relative);
             return Brinevan.Updater.SafePath(root, relative);
         }
@@ -526,9 +526,9 @@ namespace TalroNo
                 !name.EndsWith(".ini", StringComparison.OrdinalIgnoreCase)) return false;
             // Index where ".ini" starts. For "l2voice_ui_12.ini" (length 17) it is 13, so
             // characters 11 to 12 must be digits. At least one digit is required.
-            int number = name.Length - 4;
-            if (number == "l2voice_ui_".Length) return false;
-            for (int i = "l2voice_ui_".Length; i < number; i++)
+            int iniStart = name.Length - 4;
+            if (iniStart == "l2voice_ui_".Length) return false;
+            for (int i = "l2voice_ui_".Length; i < iniStart; i++)
                 if (name[i] < '0' || name[i] > '9') return false;
             return true;
         }
