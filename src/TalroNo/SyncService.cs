@@ -425,18 +425,18 @@ namespace TalroNo
         }
 
         /// <summary>Schema 2: chunks become entries of ZIP bundles; zipIndex (if any) gains the new bundles.</summary>
-        internal List<BundleBuild> BuildZipBundles(List<LocalFileRecord> files, List<UpdateFileRecord> remote, string folder, CancellationToken token, Dictionary<string, Dictionary<string, ZipLocation>> zipIndex)
+        internal List<BundleBuild> BuildZipBundles(List<LocalFileRecord> files, List<UpdateFileRecord> publish, string work, CancellationToken token, Dictionary<string, Dictionary<string, ZipLocation>> zipIndex)
         {
-            return Pack(files, remote, folder, token, true, zipIndex);
+            return Pack(files, publish, work, token, true, zipIndex);
         }
 
         /// <summary>Schema 3: chunks are raw byte ranges of .bin bundles.</summary>
-        internal List<BundleBuild> BuildBundles(List<LocalFileRecord> files, List<UpdateFileRecord> remote, string folder, CancellationToken token)
+        internal List<BundleBuild> BuildBundles(List<LocalFileRecord> files, List<UpdateFileRecord> publish, string work, CancellationToken token)
         {
-            return Pack(files, remote, folder, token, false, null);
+            return Pack(files, publish, work, token, false, null);
         }
 
-        List<BundleBuild> Pack(List<LocalFileRecord> files, List<UpdateFileRecord> remote, string folder, CancellationToken token, bool zip, Dictionary<string, Dictionary<string, ZipLocation>> zipIndex)
+        List<BundleBuild> Pack(List<LocalFileRecord> files, List<UpdateFileRecord> publish, string work, CancellationToken token, bool zip, Dictionary<string, Dictionary<string, ZipLocation>> zipIndex)
         {
             List<BundleBuild> builds = new List<BundleBuild>();
             // A fresh prefix keeps new bundle names apart from every asset already in the release.
@@ -464,7 +464,7 @@ namespace TalroNo
                             {
                                 Close(builds, ref output, ref archive, zipIndex);
                                 string name = prefix + builds.Count.ToString("D4") + (zip ? ".zip" : ".bin");
-                                builds.Add(new BundleBuild { Name = name, Path = Brinevan.Updater.SafePath(folder, name) });
+                                builds.Add(new BundleBuild { Name = name, Path = Brinevan.Updater.SafePath(work, name) });
                                 output = new FileStream(builds[builds.Count - 1].Path, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
                                 if (zip) archive = new ZipArchive(output, ZipArchiveMode.Create, true);
                                 filled = 0;
@@ -491,9 +491,9 @@ namespace TalroNo
                         if (input.ReadByte() != -1 || !string.Equals(HashUtil.ToHex(sha.Hash), file.Sha256, StringComparison.OrdinalIgnoreCase))
                             throw new InvalidDataException(Brinevan.Locale.T("Файл изменился во время публикации: ") + file.RelativePath);
                     }
-                    int index = remote.FindIndex(r => string.Equals(r.Path, record.Path, StringComparison.OrdinalIgnoreCase));
-                    if (index >= 0) remote[index] = record;
-                    else remote.Add(record);
+                    int index = publish.FindIndex(r => string.Equals(r.Path, record.Path, StringComparison.OrdinalIgnoreCase));
+                    if (index >= 0) publish[index] = record;
+                    else publish.Add(record);
                 }
                 Close(builds, ref output, ref archive, zipIndex);
             }
