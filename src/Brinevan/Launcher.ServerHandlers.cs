@@ -47,7 +47,7 @@ namespace Brinevan
             {
                 await run(delegate (ServerPublisher server, IProgress<string> progress, CancellationToken token) { return ShowChanges(server, progress, token); });
             }
-            public async System.Threading.Tasks.Task ShowChanges(ServerPublisher server, IProgress<string> progress, CancellationToken token)
+            public async Task ShowChanges(ServerPublisher server, IProgress<string> progress, CancellationToken token)
             {
                 string root = readFolder();
                 ServerPublisher.Policy policy = readPolicy();
@@ -73,7 +73,7 @@ namespace Brinevan
                 await run(delegate (ServerPublisher server, IProgress<string> progress, CancellationToken token) { return CheckKey(server, progress, token); });
             }
             /// <summary>Проверяет ключ: ничего не пишет, сообщает, работает ли он.</summary>
-            public async System.Threading.Tasks.Task CheckKey(ServerPublisher server, IProgress<string> progress, CancellationToken token)
+            public async Task CheckKey(ServerPublisher server, IProgress<string> progress, CancellationToken token)
             {
                 progress.Report(Locale.T("Проверка ключа…"));
                 string identity = await Task.Run(delegate () { return server.Command("status", token); });
@@ -85,15 +85,15 @@ namespace Brinevan
             {
                 // Before any comparison has run, changes is null, so this falls through to
                 // "nothing ticked".
-                List<ServerPublisher.Change> selected = changes == null ? new List<ServerPublisher.Change>() : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(changes, delegate (ServerPublisher.Change c) { return c.Selected; }));
+                List<ServerPublisher.Change> selected = changes == null ? new List<ServerPublisher.Change>() : changes.Where(delegate (ServerPublisher.Change c) { return c.Selected; }).ToList();
                 if (selected.Count == 0) { status.Text = Locale.T("Ничего не отмечено."); return; }
-                int removed = System.Linq.Enumerable.Count(selected, delegate (ServerPublisher.Change c) { return c.Delete; });
+                int removed = selected.Count(delegate (ServerPublisher.Change c) { return c.Delete; });
                 // Anything but Yes cancels before a key is asked for or the server is contacted.
                 // For example, 4 ticked entries with 1 Delete show 3 to publish and 1 to remove.
                 if (MessageBox.Show(dialog, Locale.T("Опубликовать файлов: ") + (selected.Count - removed) + Locale.T("\nУдалить у игроков: ") + removed + Locale.T("\n\nИгроки получат это обновление. Продолжить?"), "DRAMEVEX", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 await run(delegate (ServerPublisher server, IProgress<string> progress, CancellationToken token) { return Publish(server, progress, token, selected); });
             }
-            async System.Threading.Tasks.Task Publish(ServerPublisher server, IProgress<string> progress, CancellationToken token, List<ServerPublisher.Change> selected)
+            async Task Publish(ServerPublisher server, IProgress<string> progress, CancellationToken token, List<ServerPublisher.Change> selected)
             {
                 // This runs before the upload, so an exception here reports an error and nothing
                 // is published.
@@ -102,12 +102,12 @@ namespace Brinevan
                 string result = await Task.Run(delegate () { return server.Publish(selected, policy, null, delegate (string text) { progress.Report(text); }, token, "publish"); });
                 status.Text = Locale.T("Опубликовано. ") + result;
                 // Убираем опубликованное из списка и обновляем состояние версии.
-                changes = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Except(changes, selected));
+                changes = changes.Except(selected).ToList();
                 list.ItemsSource = changes;
                 beg.ResetVersionStatus();
                 beg.UpdateSettingsStatus();
             }
-            async System.Threading.Tasks.Task Republish(ServerPublisher server, IProgress<string> progress, CancellationToken token, string executable)
+            async Task Republish(ServerPublisher server, IProgress<string> progress, CancellationToken token, string executable)
             {
                 // Passes an empty change list and a null policy, so only the executable is sent.
                 string result = await Task.Run(delegate () { return server.Publish(new List<ServerPublisher.Change>(), null, executable, delegate (string text) { progress.Report(text); }, token, "publish"); });
