@@ -54,7 +54,7 @@ namespace Brinevan
                         // would accept, and File.Create overwrites any leftover .part.
                         var partial = file + ".part";
                         using (var client = new HttpClient { Timeout = TimeSpan.FromMinutes(5) })
-                        using (var response = await client.GetAsync(BannerVideoUrl, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
+                        using (var response = await client.GetAsync(BannerVideoUrl, HttpCompletionOption.ResponseHeadersRead))
                         {
                             response.EnsureSuccessStatusCode();
                             using (var source = await response.Content.ReadAsStreamAsync())

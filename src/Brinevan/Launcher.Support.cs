@@ -123,8 +123,8 @@ namespace Brinevan
                     var handle = bitmap.GetHicon();
                     try
                     {
-                        using (var icon = System.Drawing.Icon.FromHandle(handle))
-                            supportTray.Icon = (System.Drawing.Icon)icon.Clone();
+                        using (var icon = Icon.FromHandle(handle))
+                            supportTray.Icon = (Icon)icon.Clone();
                     }
                     finally { DestroyIcon(handle); }
                 }

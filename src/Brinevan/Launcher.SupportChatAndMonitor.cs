@@ -53,7 +53,7 @@ namespace Brinevan
                         SupportNotification(fresh.Last());
                         // Acknowledging after the notification keeps the same messages from
                         // alerting again on the next poll.
-                        supportCursor.Acknowledge(fresh.Select((SupportChatMessage m) => m.Id));
+                        supportCursor.Acknowledge(fresh.Select(m => m.Id));
                         supportStorage.Save(supportState);
                     }
 
@@ -89,7 +89,7 @@ namespace Brinevan
             }
         }
 
-        private async void LoadSupportPreview(string url, System.Windows.Controls.Image preview, TextBlock fallback, StackPanel messages, CancellationToken token, bool atEnd)
+        private async void LoadSupportPreview(string url, Image preview, TextBlock fallback, StackPanel messages, CancellationToken token, bool atEnd)
         {
             try
             {
