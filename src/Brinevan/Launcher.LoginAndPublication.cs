@@ -23,7 +23,7 @@ namespace Brinevan
             // A non-null loginCancellation means a launch is already in progress, so this also
             // blocks a second click while the first is still running.
             if (switchingClient || busy || loginCancellation != null) return;
-            if (IsGitHubSource && availability == TalroNo.UpdateAvailability.Outdated)
+            if (IsGitHubSource && availability == UpdateAvailability.Outdated)
             {
                 UpdateSettingsStatus();
                 Notice(Locale.T("Клиент игры устарел, требуется обновление."));
@@ -63,8 +63,7 @@ namespace Brinevan
                     if (askOptions || settings.Renderer == "dxvk")
                     {
                         SetStatus(Locale.T("Проверка видеокарты"), Locale.T("Проверяем доступность Vulkan"), 0);
-                        Func<RendererSupport> detect = () => RendererSupport.Detect(system);
-                        RendererSupport support = await Task.Run<RendererSupport>(detect);
+                        RendererSupport support = await Task.Run(() => RendererSupport.Detect(system));
                         loginCancellation.Token.ThrowIfCancellationRequested();
                         if (askOptions || !support.Vulkan)
                         {
@@ -185,7 +184,7 @@ namespace Brinevan
             operation.CancelAfter(TimeSpan.FromMinutes(3));
             selfUpdateCancellation = operation;
             selfChecking = true;
-            var profile = BeginProfileCheck();
+            var check = BeginProfileCheck();
             Exception error = null;
             try
             {
@@ -208,15 +207,15 @@ namespace Brinevan
                     SetUpdateActionsEnabled(false);
                     Window.IsEnabled = false;
                     SetStatus(Locale.T("Обновляем апдейтер"), Locale.T("Сейчас он закроется и откроется снова"), 0);
-                    string pathFile = await StartSelfUpdate(pendingSelfUpdate, operation.Token);
+                    string planFile = await StartSelfUpdate(pendingSelfUpdate, operation.Token);
                     operation.Token.ThrowIfCancellationRequested();
                     // If the window was closed while the update was prepared, the commit marker is
                     // not written.
                     if (closed || closeRequested) return;
-                    UpdaterInstallPlan planInfo = SelfUpdateInstall.ReadPlan(pathFile);
+                    UpdaterInstallPlan planInfo = SelfUpdateInstall.ReadPlan(planFile);
                     // The "commit" marker with the plan's nonce is written next to the plan file
                     // before the window closes.
-                    SelfUpdateInstall.Marker(Path.GetDirectoryName(pathFile), "commit", planInfo.Nonce);
+                    SelfUpdateInstall.Marker(Path.GetDirectoryName(planFile), "commit", planInfo.Nonce);
                     Window.Close();
                 }
                 catch (OperationCanceledException)
@@ -260,7 +259,7 @@ namespace Brinevan
                     SetUpdateActionsEnabled(!busy && loginCancellation == null);
                     if (!busy && loginCancellation == null) UpdateSettingsStatus();
                 }
-                EndProfileCheck(profile);
+                EndProfileCheck(check);
             }
         }
 
@@ -309,7 +308,7 @@ namespace Brinevan
                 }
             }
 
-            public void SetControlsEnabled(bool locked)
+            public void LockControls(bool locked)
             {
                 foreach (Control item in controls) item.IsEnabled = !locked;
                 cancel.Visibility = locked ? Visibility.Visible : Visibility.Collapsed;
@@ -328,7 +327,7 @@ namespace Brinevan
                 return policy;
             }
 
-            public string ChooseFolder()
+            public string ReadFolder()
             {
                 // Surrounding quotes from a pasted path are stripped. Empty input makes
                 // GetFullPath throw.
@@ -348,7 +347,7 @@ namespace Brinevan
             {
                 // Controls are unlocked whether the work finishes or throws.
                 try { await run(work); }
-                finally { SetControlsEnabled(false); }
+                finally { LockControls(false); }
             }
 
             public void FolderButton_Click(object sender, RoutedEventArgs e)
@@ -366,8 +365,8 @@ namespace Brinevan
             {
                 try
                 {
-                    await Run(async (compare, progress, cancel) =>
-                        changes = await compare.Compare(readPolicy(), false, progress, cancel));
+                    await Run(async (publisher, progress, cancel) =>
+                        changes = await publisher.Compare(readPolicy(), false, progress, cancel));
                     status.Text = changes.Count == 0
                         ? Locale.T("Серверная сборка уже совпадает с клиентом.") : Locale.T("Проверьте список.");
                     list.ItemsSource = changes; list.IsEnabled = changes.Count > 0;
