@@ -253,7 +253,7 @@ namespace Brinevan
                     {
                         // The sync service calls this from a worker thread, so both dialogs are
                         // shown through the window's dispatcher.
-                        bool approved = await dialog.Dispatcher.InvokeAsync<bool>(delegate()
+                        return await dialog.Dispatcher.InvokeAsync(delegate()
                         {
                             string summary = Locale.T("Репозиторий: ") + next.Repository + "\n" +
                                 Locale.T("Папка для публикации") + ": " + source + Locale.T("\nИзменено файлов: ") + count + Locale.T("\nУдалить у игроков: ") + removed.Count;
@@ -272,17 +272,16 @@ namespace Brinevan
                                 });
                                 // Closing the review window any way other than the approve button
                                 // counts as a refusal.
-                                bool opened = false;
+                                bool approved = false;
                                 Button approve = new Button { Content = Locale.T("Опубликовать обновление и удаления"), Margin = new Thickness(0, 12, 0, 0) };
                                 content.Children.Add(approve);
-                                approve.Click += delegate { opened = true; review.Close(); };
+                                approve.Click += delegate { approved = true; review.Close(); };
                                 review.ShowDialog();
-                                return opened;
+                                return approved;
                             }
                             return MessageBox.Show(dialog, summary + Locale.T("\n\nОпубликовать?"), Locale.T("Публикация в GitHub"),
                                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
                         });
-                        return approved;
                     };
                     // Task.Run keeps the synchronisation off the UI thread. Its review callback
                     // and progress updates come back through the dispatcher.
@@ -317,10 +316,10 @@ namespace Brinevan
                 publishChanged.Click += async delegate { await publishFiles(null, true); };
                 // The selected-files and updater handlers share this window's state, its running
                 // publication included.
-                PublisherDialog more = new PublisherDialog { dialog = dialog, status = status, publicationMode = publicationMode, readDirectory = readDirectory, publishFiles = publishFiles,
+                PublisherDialog handlers = new PublisherDialog { dialog = dialog, status = status, publicationMode = publicationMode, readDirectory = readDirectory, publishFiles = publishFiles,
                     read = read, persist = persist, token = token, cancel = cancel, publicationControls = publicationControls, getOperation = () => operation, setOperation = value => operation = value };
-                Button(panel, Locale.T("Опубликовать выбранные файлы")).Click += more.AddFilesClick;
-                Button(panel, Locale.T("Опубликовать этот апдейтер")).Click += more.PublishUpdaterClick;
+                Button(panel, Locale.T("Опубликовать выбранные файлы")).Click += handlers.AddFilesClick;
+                Button(panel, Locale.T("Опубликовать этот апдейтер")).Click += handlers.PublishUpdaterClick;
             }
 
             dialog.ShowDialog();
