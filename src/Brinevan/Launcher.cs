@@ -44,7 +44,6 @@ namespace Brinevan {
         internal Func<CancellationToken, Task<PreparedUpdater>> CheckSelfUpdate;
         DispatcherTimer telegramFeedTimer;
         CancellationTokenSource telegramFeedCancellation;
-        bool telegramFeedPolling;
         bool socialClosed;
         /// <summary>
         /// Shared by every feed request. It accepts gzip and deflate and gives up after 8 seconds.
@@ -74,7 +73,6 @@ namespace Brinevan {
         bool supportPolling;
         bool supportSending;
         bool supportClosed;
-        bool supportMonitoring;
         bool resumeSupportAfterClientSwitch;
         TaskCompletionSource<bool> supportPollCompletion;
         [DllImport("user32.dll")]
