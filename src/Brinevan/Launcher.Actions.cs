@@ -244,7 +244,7 @@ namespace Brinevan {
                     var client = ClientProfiles.Active;
                     var result = await updater.RunAsync(new L2ChillUpdateOptions { UpdateUrl = settings.ManifestSource, UpdateToken = settings.ManifestToken,
                         ClientProfile = client, InstallRoot = storage.Folder, CheckOnly = false,
-                        CacheRoot = System.IO.Path.Combine(client.StoragePath(storage.Folder), ".updatecache"), WorkerMode = false,
+                        CacheRoot = Path.Combine(client.StoragePath(storage.Folder), ".updatecache"), WorkerMode = false,
                         Integrity = new UpdatePlanSigner(), ExpectedPublicKey = UpdatePlanSigner.ProductionPublicKey }, UpdaterLog, SetStatus, http, cancelCurrent.Token);
                     // An outdated result installs a launcher update. It runs with
                     // CancellationToken.None, so cancelling the current operation does not stop
@@ -275,7 +275,7 @@ namespace Brinevan {
                 if (!activeClient.IsUe5) {
                     // A running client blocks launch. Each Process object holds a handle, so all
                     // of them are disposed.
-                    var probe = System.Diagnostics.Process.GetProcessesByName(activeClient.ExecutableName);
+                    var probe = Process.GetProcessesByName(activeClient.ExecutableName);
                     var blocked = probe.Length > 0;
                     foreach (var p in probe) { p.Dispose(); }
                     if (blocked) { ShowPlayBlocked(Locale.T("Закройте открытый клиент игры")); return; }
@@ -366,7 +366,7 @@ namespace Brinevan {
                     SetStatus(Locale.T("Вход подтвержден"), Locale.T("Окно подготовки закроется через пару секунд"), 100);
                     // Waiting may already be a Task. Otherwise it is converted with AsTask before
                     // awaiting.
-                    await ((launched.Waiting as System.Threading.Tasks.Task) ?? launched.Waiting.AsTask());
+                    await ((launched.Waiting as Task) ?? launched.Waiting.AsTask());
                     Window.Close(); return;
                 }
                 Action finishBlockedLaunch = delegate {
@@ -376,11 +376,11 @@ namespace Brinevan {
                     SetStatus(Locale.T("Не удалось запустить Lineage II"), Locale.T("Попробуйте ещё раз. Если проблема повторится, создайте обрезанный отчёт и сообщите в поддержку"), 0);
                 };
                 if (launched.Outcome == LoginOutcome.Cancelled) {
-                    await ((launched.Waiting as System.Threading.Tasks.Task) ?? launched.Waiting.AsTask());
-                    var running = System.Diagnostics.Process.GetProcessesByName(ClientProfile.GarenaExecutableName);
+                    await ((launched.Waiting as Task) ?? launched.Waiting.AsTask());
+                    var running = Process.GetProcessesByName(ClientProfile.GarenaExecutableName);
                     var garenaExited = running.Length == 0;
                     foreach (var p in running) { p.Dispose(); }
-                    running = System.Diagnostics.Process.GetProcessesByName(ClientProfile.LineageExecutableName);
+                    running = Process.GetProcessesByName(ClientProfile.LineageExecutableName);
                     var lineageExited = running.Length == 0;
                     foreach (var p in running) { p.Dispose(); }
                     var snapshotAfterExit = activeClient.IsUe5 ? null : await FetchWorldSnapshot(socksPort, gatewayToken, cancelCurrent.Token);

@@ -121,7 +121,7 @@ namespace Brinevan {
                     if (media.NaturalDuration.HasTimeSpan && media.Position >= media.NaturalDuration.TimeSpan) media.Position = TimeSpan.Zero;
                     media.Play();
                 } catch (Exception error) {
-                    TalroNo.FileLog.Write("hero-video", "play: " + error.GetType().Name);
+                    FileLog.Write("hero-video", "play: " + error.GetType().Name);
                 }
             };
             media.MediaOpened += (s, a) => {
@@ -132,7 +132,7 @@ namespace Brinevan {
             media.MediaFailed += (s, a) => {
                 // After a failure, playback stays blocked until the media opens again.
                 videoOpened = false;
-                TalroNo.FileLog.Write("hero-video", "load: " + a.ErrorException.GetType().Name);
+                FileLog.Write("hero-video", "load: " + a.ErrorException.GetType().Name);
                 try { media.Stop(); } catch { }
             };
             Window.StateChanged += (s, a) => playback();
@@ -330,7 +330,7 @@ namespace Brinevan {
         /// Adds the failing file's path on a second line when the updater provides file details.
         /// </summary>
         internal static string UpdateErrorMessage(Exception error) {
-            var details = TalroNo.UpdateService.FailureDetails(error);
+            var details = UpdateService.FailureDetails(error);
             return error.Message + (details == null ? "" : "\n" +
                 Locale.T("Файл: ") + details.Path);
         }
@@ -345,14 +345,14 @@ namespace Brinevan {
             // and HResult line.
             for (var current = error; current != null; current = current.InnerException) {
                 var line = current.GetType().FullName + " HResult=0x" +
-                    current.HResult.ToString("X8", System.Globalization.CultureInfo.InvariantCulture);
-                var win32 = current as System.ComponentModel.Win32Exception;
+                    current.HResult.ToString("X8", CultureInfo.InvariantCulture);
+                var win32 = current as Win32Exception;
                 if (win32 != null) line += " Win32Error=" + win32.NativeErrorCode;
                 else if ((current.HResult & unchecked((int)0xFFFF0000)) ==
                     unchecked((int)0x80070000)) line += " Win32Error=" + (current.HResult & 0xFFFF);
                 text.AppendLine(line);
             }
-            var details = TalroNo.UpdateService.FailureDetails(error);
+            var details = UpdateService.FailureDetails(error);
             if (details != null) {
                 // The 2000 limit counts the "У пользователя ошибка (" prefix and the ")\n\n" that
                 // are inserted later, so file diagnostics go in the first report only if
@@ -377,10 +377,10 @@ namespace Brinevan {
             return text.Length <= max ? text.ToString() : text.ToString(0, max - 1) + "…";
         }
 
-        internal static System.Collections.Generic.List<string> BuildErrorReports(Exception error, string operation) {
+        internal static List<string> BuildErrorReports(Exception error, string operation) {
             var first = BuildErrorReport(error, operation);
-            var reports = new System.Collections.Generic.List<string> { first };
-            var details = TalroNo.UpdateService.FailureDetails(error);
+            var reports = new List<string> { first };
+            var details = UpdateService.FailureDetails(error);
             // Extra parts are sent only when the first report could not hold the diagnostics.
             if (details == null || first.Contains(details.Text)) return reports;
             const int max = 2000;
@@ -406,7 +406,7 @@ namespace Brinevan {
         }
 
         internal async Task ShowUpdaterErrorAsync(Exception error, string operation, string diagnostic = null) {
-            TalroNo.FileLog.Write("updater/" + operation, diagnostic ?? error.ToString());
+            FileLog.Write("updater/" + operation, diagnostic ?? error.ToString());
             // The log line is written in every case; consent, the report through the support
             // chat and its outcome are ReportErrorAsync's.
             await ReportErrorAsync(error, operation, diagnostic);
@@ -461,7 +461,7 @@ namespace Brinevan {
                     // A UE5 client is published from the folder chosen in this dialog.
                     var root = sourceDirectory != null ? ownerFolder : clientFolder;
                     if (!Directory.Exists(root))
-                        throw new System.IO.DirectoryNotFoundException(Locale.T("Папка не найдена:\n") + root);
+                        throw new DirectoryNotFoundException(Locale.T("Папка не найдена:\n") + root);
                     var exe = Path.Combine(root, ClientProfiles.Active.Executable);
                     if (File.Exists(exe)) return root;
                     if (choose) {
@@ -474,7 +474,7 @@ namespace Brinevan {
                             continue;
                         }
                     }
-                    throw new System.IO.FileNotFoundException(Locale.T("В папке не найден ") + ClientProfiles.Active.Executable);
+                    throw new FileNotFoundException(Locale.T("В папке не найден ") + ClientProfiles.Active.Executable);
                 }
             };
             var extensions = Field(panel, Locale.T("Не публиковать расширения · через запятую"), config.ExcludedExtensions);
@@ -542,7 +542,7 @@ namespace Brinevan {
                     var readyDirectory = readDirectory(true);
                     if (ClientProfiles.Active.IsUe5 &&
                         new FileManifestBuilder(readyDirectory).GetFilesModifiedSinceLastLauncher().Count == 0) {
-                        throw new System.IO.FileNotFoundException(Locale.T("В папке не найден ") + ClientProfiles.Active.Executable);
+                        throw new FileNotFoundException(Locale.T("В папке не найден ") + ClientProfiles.Active.Executable);
                     }
                     if (delete.IsChecked == true) {
                         var deleted = new UpdatePublisher(selectedConfig.Repository, selectedConfig.ReleaseTag,
@@ -600,7 +600,7 @@ namespace Brinevan {
             };
             publishAll.Click += async (s, a) => await publishFiles(null, false);
             changedFiles.Click += async (s, a) => await publishFiles(null, true);
-            selectedFiles.Click += async (s, a) => await publishFiles(new[] { TalroNo.ProductManifestPolicy.L2LauncherName, TalroNo.UpdaterIdentity.ExecutableName, ClientProfiles.Active.Executable },
+            selectedFiles.Click += async (s, a) => await publishFiles(new[] { ProductManifestPolicy.L2LauncherName, UpdaterIdentity.ExecutableName, ClientProfiles.Active.Executable },
                 ClientProfiles.Active.IsUe5);
             publishUpdater.Click += async (s, a) => {
                 if (ClientProfiles.Active.IsUe5) {
