@@ -422,7 +422,7 @@ namespace Brinevan {
         void ShowGitHubAdminLegacy() {
             UpdaterConfig config;
             try {
-                config = IsGitHubSource ? GitHubConfig() : ConfigStore.Load();
+                config = GitHubConfig();
             } catch (Exception error) {
                 Notice(error.Message);
                 return;
