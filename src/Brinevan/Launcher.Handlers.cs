@@ -61,7 +61,7 @@ public void Save(object s,RoutedEventArgs e){
 // The old values are kept so the settings roll back, in memory and on disk, if saving or applying the
 // language throws. A failed save left the file as it was, so a second failure there is ignored.
 // RememberLaunchChoice is the inverse of the ask checkbox.
-var originalLanguage=launcher.settings.UiLanguage;var originalAskOnLaunch=launcher.settings.RememberLaunchChoice;launcher.settings.UiLanguage=en.IsChecked==true?"en":"ru";launcher.settings.RememberLaunchChoice=(ask.IsChecked!=true);try{launcher.storage.SaveSettings(launcher.settings);launcher.ApplyLanguage(launcher.settings.UiLanguage);dialog.Close();}catch(Exception error){launcher.settings.UiLanguage=originalLanguage;launcher.settings.RememberLaunchChoice=originalAskOnLaunch;try{launcher.storage.SaveSettings(launcher.settings);}catch(Exception){}launcher.Notice(error.Message);}
+var originalLanguage=launcher.settings.UiLanguage;var originalRememberLaunchChoice=launcher.settings.RememberLaunchChoice;launcher.settings.UiLanguage=en.IsChecked==true?"en":"ru";launcher.settings.RememberLaunchChoice=(ask.IsChecked!=true);try{launcher.storage.SaveSettings(launcher.settings);launcher.ApplyLanguage(launcher.settings.UiLanguage);dialog.Close();}catch(Exception error){launcher.settings.UiLanguage=originalLanguage;launcher.settings.RememberLaunchChoice=originalRememberLaunchChoice;try{launcher.storage.SaveSettings(launcher.settings);}catch(Exception){}launcher.Notice(error.Message);}
 }
 public async void ChooseLaunch(object s,RoutedEventArgs e){
 dialog.Close();await launcher.ChooseLaunchOptions();
