@@ -45,13 +45,6 @@ namespace Brinevan {
         DispatcherTimer telegramFeedTimer;
         CancellationTokenSource telegramFeedCancellation;
         bool socialClosed;
-        /// <summary>
-        /// Shared by every feed request. It accepts gzip and deflate and gives up after 8 seconds.
-        /// </summary>
-        static readonly HttpClient feedHttp = new HttpClient(new HttpClientHandler {
-            AutomaticDecompression = System.Net.DecompressionMethods.GZip |
-                System.Net.DecompressionMethods.Deflate
-        }) { Timeout = TimeSpan.FromSeconds(8) };
         internal Action<SupportChatMessage> SupportNotification;
         SupportChatStorage supportStorage;
         SupportChatState supportState;
