@@ -59,8 +59,8 @@ namespace Brinevan
                 var error = new IOException("Модуль автологина закрыл соединение.");
                 // The summary must reach the report. The log paths may appear in the dialog but
                 // never in the sent message.
-                error.Data["Brinevan.AutoLogin.Summary"] = "run=fixture-run last_state=LOGIN_SUBMITTED game_exited=False";
-                error.Data["Brinevan.AutoLogin.Logs"] = "fixture/autologin.log\nfixture/autologin-native.log";
+                error.Data[AutoLogin.SummaryKey] = "run=fixture-run last_state=LOGIN_SUBMITTED game_exited=False";
+                error.Data[AutoLogin.LogsKey] = "fixture/autologin.log\nfixture/autologin-native.log";
                 // Declines first, capturing the dialog text, to prove the log paths are shown and
                 // nothing is sent without consent.
                 string question = null; test.Launcher.ConfirmErrorReport = delegate(string text) { question = text; return false; };

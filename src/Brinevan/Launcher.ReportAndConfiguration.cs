@@ -25,7 +25,7 @@ namespace Brinevan
             }
             // Auto-login logs attached to the exception replace the caller's diagnostic text
             // instead of being added to it.
-            string logs = error.Data["Brinevan.AutoLogin.Logs"] as string;
+            string logs = error.Data[AutoLogin.LogsKey] as string;
             if (!string.IsNullOrEmpty(logs)) diagnostic = Locale.T("Логи автологина: ") + logs;
             string message = UpdateErrorMessage(error) + (string.IsNullOrEmpty(diagnostic) ? "" : "\n\n" + diagnostic);
             // This flag is checked only after the message is built. An error raised while another

@@ -332,7 +332,7 @@ namespace Brinevan {
             var text = new StringBuilder();
             text.AppendLine("Апдейтер: " + SelfUpdateService.CurrentVersion.ToString(3));
             text.AppendLine("Операция: " + operation);
-            var auto = error.Data["Brinevan.AutoLogin.Summary"] as string;
+            var auto = error.Data[AutoLogin.SummaryKey] as string;
             if (!string.IsNullOrEmpty(auto)) text.AppendLine("Автологин: " + auto);
             // Walks the whole InnerException chain so every wrapped exception gets its own type
             // and HResult line.
