@@ -18,7 +18,7 @@ namespace Brinevan
 #pragma warning disable CS0649
         sealed partial class Server
         {
-            readonly Launcher beg;
+            readonly Launcher launcher;
             readonly Window dialog;
             readonly TextBox folder, extensions, directories;
             readonly TextBlock status;
@@ -37,7 +37,7 @@ namespace Brinevan
                     if (picker.ShowDialog() != Forms.DialogResult.OK) return false;
                     try
                     {
-                        ServerPublisher.InstallKey(ServerPublisher.FindKey(picker.SelectedPath), beg.AdminKeyFile);
+                        ServerPublisher.InstallKey(ServerPublisher.FindKey(picker.SelectedPath), launcher.AdminKeyFile);
                         status.Text = Locale.T("Ключ администратора: настроен.");
                         return true;
                     }
@@ -54,7 +54,7 @@ namespace Brinevan
             string readFolder()
             {
                 string value = PublicationRoot(folder.Text);
-                if (beg.settings.PublicationFolder != value) beg.SaveFolder(value);
+                if (launcher.settings.PublicationFolder != value) launcher.SaveFolder(value);
                 return value;
             }
 

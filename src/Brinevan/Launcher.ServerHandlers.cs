@@ -22,13 +22,13 @@ namespace Brinevan
                 if (operation != null) return;
                 // The key prompt only appears when the key file is missing, and the run stops if
                 // it is declined.
-                if (!File.Exists(beg.AdminKeyFile) && !askKey()) return;
+                if (!File.Exists(launcher.AdminKeyFile) && !askKey()) return;
                 operation = new CancellationTokenSource();
                 lockUi(true);
                 // The Progress object is created here, on the calling UI thread, so status reports
                 // from the background tasks reach ShowStatus on that thread. Any failure or
                 // cancellation ends up in the status line.
-                try { await work(new ServerPublisher(beg.AdminKeyFile), new Progress<string>(ShowStatus), operation.Token); }
+                try { await work(new ServerPublisher(launcher.AdminKeyFile), new Progress<string>(ShowStatus), operation.Token); }
                 catch (OperationCanceledException) { status.Text = Locale.T("Отменено."); }
                 catch (Exception ex) { status.Text = Locale.T("Ошибка: ") + ex.Message; }
                 finally { operation.Dispose(); operation = null; lockUi(false); }
@@ -40,7 +40,7 @@ namespace Brinevan
             /// <summary>Просит указать папку с ключом администратора, если ключа ещё нет.</summary>
             public void RequireKey(object s, RoutedEventArgs e)
             {
-                if (!File.Exists(beg.AdminKeyFile)) { status.Text = Locale.T("Один раз укажите папку с ключом администратора."); askKey(); return; }
+                if (!File.Exists(launcher.AdminKeyFile)) { status.Text = Locale.T("Один раз укажите папку с ключом администратора."); askKey(); return; }
             }
             /// <summary>Показывает то, чем сервер отличается от папки, но ничего не записывает.</summary>
             public async void ShowChanges(object s, RoutedEventArgs e)
@@ -55,7 +55,7 @@ namespace Brinevan
                 // The published version is read first, then the folder is scanned, both off the UI
                 // thread and with the same token.
                 Dictionary<string, Dictionary<string, object>> remote = await Task.Run(delegate () { return server.Published(token); });
-                List<ServerPublisher.LocalFile> local = await Task.Run(delegate () { return ServerPublisher.Scan(root, policy, Path.Combine(beg.storage.Folder, "admin", "hash-cache.txt"), delegate (string text) { progress.Report(text); }, token); });
+                List<ServerPublisher.LocalFile> local = await Task.Run(delegate () { return ServerPublisher.Scan(root, policy, Path.Combine(launcher.storage.Folder, "admin", "hash-cache.txt"), delegate (string text) { progress.Report(text); }, token); });
                 // The result is kept in changes, which Publish later filters by the Selected flag.
                 changes = ServerPublisher.Compare(local, remote, policy);
                 list.ItemsSource = changes;
@@ -104,8 +104,8 @@ namespace Brinevan
                 // Убираем опубликованное из списка и обновляем состояние версии.
                 changes = changes.Except(selected).ToList();
                 list.ItemsSource = changes;
-                beg.ResetVersionStatus();
-                beg.UpdateSettingsStatus();
+                launcher.ResetVersionStatus();
+                launcher.UpdateSettingsStatus();
             }
             async Task Republish(ServerPublisher server, IProgress<string> progress, CancellationToken token, string executable)
             {
