@@ -16,7 +16,6 @@ namespace Brinevan
         internal string ExecutableName { get { return Path.GetFileNameWithoutExtension(Executable); } }
         // The gateway knows each client by its profile id.
         internal string GatewayClientKey { get { return Id; } }
-        internal string StoragePath(string dataFolder) { return ProfileStorage(dataFolder); }
         internal ClientProfile(string id, string repository, string executable)
         {
             Id = id; Repository = repository; Executable = executable;

@@ -244,7 +244,7 @@ namespace Brinevan {
                     var client = ClientProfiles.Active;
                     var result = await updater.RunAsync(new L2ChillUpdateOptions { UpdateUrl = settings.ManifestSource, UpdateToken = settings.ManifestToken,
                         ClientProfile = client, InstallRoot = storage.Folder, CheckOnly = false,
-                        CacheRoot = Path.Combine(client.StoragePath(storage.Folder), ".updatecache"), WorkerMode = false,
+                        CacheRoot = Path.Combine(client.ProfileStorage(storage.Folder), ".updatecache"), WorkerMode = false,
                         Integrity = new UpdatePlanSigner(), ExpectedPublicKey = UpdatePlanSigner.ProductionPublicKey }, UpdaterLog, SetStatus, http, cancelCurrent.Token);
                     // An outdated result installs a launcher update. It runs with
                     // CancellationToken.None, so cancelling the current operation does not stop
@@ -297,7 +297,6 @@ namespace Brinevan {
                         pendingLaunchOutcome = null; ShowPlayBlocked(Locale.T("Сначала подготовьте вход"));
                         return;
                     }
-                    detailsOpen = false;
                     Find<DockPanel>("Settings").Visibility = settings.UpdateIncomplete ? Visibility.Visible : Visibility.Collapsed;
                     Find<DockPanel>("Details").Visibility = Visibility.Collapsed;
                     Find<DockPanel>("Admin").Visibility = Visibility.Collapsed;

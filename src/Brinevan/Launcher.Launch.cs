@@ -16,7 +16,6 @@ namespace Brinevan
         // The login window of a launch prepared earlier, and the outcome it will report.
         IntPtr loginWindowHandle;
         PendingLaunchOutcome pendingLaunchOutcome;
-        bool detailsOpen;
         // Cancelled when the window closes (see the constructor), so gateway waits and downloads
         // stop with it.
         readonly CancellationTokenSource cancelCurrent = new CancellationTokenSource();

@@ -17,8 +17,6 @@ namespace Brinevan
             internal bool CanPublishUpdates;
         }
 
-        Window window { get { return Window; } }
-
         /// <summary>The folder publications come from: the saved one, else the client folder.</summary>
         string ownerFolder { get { return string.IsNullOrEmpty(settings.PublicationFolder) ? clientFolder : settings.PublicationFolder; } }
 

@@ -82,7 +82,7 @@ namespace Brinevan
             UpdaterConfig config = ConfigStore.Load();
             StackPanel panel;
             Window dialog = Dialog(Locale.T("Настройки обновления"), 720, out panel);
-            dialog.Owner = window;
+            dialog.Owner = Window;
             Description(panel, Locale.T("Хранение сведений на компьютере, права GitHub и публикация изменений в репозиторий."));
             TextBox repository = Text(panel, Locale.T("GitHub репозиторий"), config.Repository);
             TextBox tag = Text(panel, Locale.T("Release tag"), config.ReleaseTag);
